@@ -1,0 +1,18 @@
+#pragma warning disable
+namespace WinRT.Jalderia_AppVtableClasses
+{
+    internal sealed class Jalderia_App_Jalderia_App_XamlTypeInfo_XamlMetaDataProviderWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
+    {
+        public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
+        {
+            return new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[]
+            {
+                new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry
+                {
+                    IID = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.IID,
+                    Vtable = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.AbiToProjectionVftablePtr
+                }
+            };
+        }
+    }
+}

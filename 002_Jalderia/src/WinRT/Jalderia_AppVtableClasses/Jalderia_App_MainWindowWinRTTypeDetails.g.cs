@@ -1,0 +1,18 @@
+#pragma warning disable
+namespace WinRT.Jalderia_AppVtableClasses
+{
+    internal sealed class Jalderia_App_MainWindowWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
+    {
+        public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
+        {
+            return new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[]
+            {
+                new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry
+                {
+                    IID = global::ABI.Microsoft.UI.Xaml.Markup.IComponentConnectorMethods.IID,
+                    Vtable = global::ABI.Microsoft.UI.Xaml.Markup.IComponentConnectorMethods.AbiToProjectionVftablePtr
+                }
+            };
+        }
+    }
+}

@@ -13,7 +13,7 @@ namespace SelvaTo.Proto {
   /// </summary>
   public enum CaptureSourceKind {
     /// <summary>
-    /// Zero is the proto3 default, so a message that never sets the kind is read as pixel capture.
+    /// Pixel is zero and so the default: a message that never sets the kind reads as pixel capture.
     /// </summary>
     [pbr::OriginalName("CAPTURE_SOURCE_PIXEL")] CaptureSourcePixel = 0,
     [pbr::OriginalName("CAPTURE_SOURCE_ENCODED")] CaptureSourceEncoded = 1,
@@ -24,8 +24,8 @@ namespace SelvaTo.Proto {
   /// </summary>
   public enum CaptureExit {
     /// <summary>
-    /// Stopped is zero, the proto3 default, so an exit reason left unset reads as Stopped, not end
-    /// of stream.
+    /// Stopped is zero, so it is also default(CaptureExit) and what a message without this field
+    /// reads as: an exit reason left unset reads as Stopped, not end of stream.
     /// </summary>
     [pbr::OriginalName("CAPTURE_EXIT_STOPPED")] Stopped = 0,
     [pbr::OriginalName("CAPTURE_EXIT_END_OF_STREAM")] EndOfStream = 1,
@@ -33,6 +33,8 @@ namespace SelvaTo.Proto {
 
   /// <summary>
   /// Reason for a per-frame drop.
+  /// The numbers are the wire values and OriginalName gives the JSON name, so members can be renamed
+  /// but never renumbered.
   /// </summary>
   public enum CaptureErrorKind {
     /// <summary>

@@ -25,6 +25,8 @@ namespace SelvaTo.Proto {
     [pbr::OriginalName("DEGRADATION_PREFERENCE_MAINTAIN_RESOLUTION")] MaintainResolution = 2,
     /// <summary>
     /// The wire carries this number, not the name, so it must stay 4; 3 has no name here.
+    /// 4 is not 1|2, which is 3. These are plain wire values, not flags, so never build this one by
+    /// OR-ing the other two.
     /// </summary>
     [pbr::OriginalName("DEGRADATION_PREFERENCE_MAINTAIN_FRAMERATE_AND_RESOLUTION")] MaintainFramerateAndResolution = 4,
   }

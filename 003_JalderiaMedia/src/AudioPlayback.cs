@@ -46,6 +46,8 @@ public sealed class AudioPlayback : IDisposable
         catch
         {
             // If output setup fails, playback is marked unavailable and Add silently drops audio.
+            // A player whose Init failed is let go too, so setting Volume does nothing.
+            _output = null!;
             _available = false;
         }
     }

@@ -183,7 +183,7 @@ public sealed class VoiceService : IAsyncDisposable
         _audioPublicationSid = pub.Sid;
         // Loopback records the chosen output device, so screen-share audio is what this user
         // hears.
-        _systemCapture = new AudioCapture(system: true, deviceId: _settings.OutputDeviceId);
+        _systemCapture = new AudioCapture(systemLoopback: true, deviceId: _settings.OutputDeviceId);
         _systemCapture.Frame += OnSystemFrame;
         return true;
     }

@@ -279,7 +279,7 @@ public static class ChatServer
             if (!store.Voice.TryGetValue(cid, out var set)) store.Voice[cid] = set = new();
             set.Add(me.Id);
             store.Broadcast(store.Audience(c), "voice.joined", new { ChannelId = cid, UserId = me.Id });
-            var room = "channel-" + cid;
+            var room = $"{store.Instance}-channel-{cid}";
             // The SelvaTo engine stand-in reads this token form: room, identity and name, URL-encoded.
             var token = $"room={Uri.EscapeDataString(room)}&identity={Uri.EscapeDataString(me.Id)}&name={Uri.EscapeDataString(me.DisplayName ?? me.Username)}";
             return Ok(new { SelvatoUrl = selvatoUrl, Token = token, RoomName = room });

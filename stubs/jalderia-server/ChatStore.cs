@@ -69,6 +69,8 @@ public sealed class ChatStore
     public readonly Dictionary<string, HashSet<string>> Voice = new();
     public readonly List<Conn> Conns = new();
 
+    /// <summary>Tells this server's SelvaTo rooms from another's on the same engine.</summary>
+    public readonly string Instance = Guid.NewGuid().ToString("N")[..8];
     private int _seq;
     public string NewId(string prefix) => $"{prefix}{Interlocked.Increment(ref _seq)}";
     public static string Now() => DateTimeOffset.UtcNow.ToString("O");

@@ -34,11 +34,11 @@ public static class ArbiterServer
 
     // GameRewards: account ops are plugin calls through CAMERLENGO, not direct calls.
     private const string GameRewardsApiKeyV2 = "YOUR_GAMEREWARDS_API_KEY";
-    private const string CamerlengoUrl = "https://rewards-gateway.example/";
+    private static readonly string CamerlengoUrl = AppConfig.CamerlengoUrl;
     private static readonly HttpClient FenleLioHttp = new HttpClient();
     private static readonly HttpClient GameRewardsHttp = new HttpClient();
     // Token service for SelvaTo voice join.
-    private const string TokenServiceUrl = "https://voice-tokens.example";
+    private static readonly string TokenServiceUrl = AppConfig.TokenServiceUrl;
     private const string TokenServiceSecret = "YOUR_TOKEN_SERVICE_SECRET";
 
     private static HttpListener? _listener;

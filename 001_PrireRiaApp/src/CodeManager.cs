@@ -18,7 +18,7 @@ public static class CodeManager
     /// The async operations invoke this from a thread-pool thread, so UI callers must marshal. The
     /// Open* methods pass null as the message on success.
     /// </summary>
-    public delegate void Callback(bool ok, string message);
+    public delegate void Callback(bool ok, string? message);
 
     private static readonly DailyLog Log = DailyLog.ForFile(Path.Combine(AppConfig.LogDir, "codefetch.log"), 7);
 

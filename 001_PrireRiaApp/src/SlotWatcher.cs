@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -196,9 +197,9 @@ public sealed class SlotWatcher
             {
                 // The same identity string is used both to fetch the token and to join the room.
                 var videoIdentity = $"{_email}:video";
-                var (token, selvatoUrl) = await ArbiterServer.FetchSelvaToTokenAsync(room, videoIdentity);
+                var (selvatoUrl, token) = await ArbiterServer.FetchSelvaToTokenAsync(room, videoIdentity);
                 await ConcertVideoManager.WatchRoomAsync(
-                    token, selvatoUrl, room, videoIdentity, closable);
+                    selvatoUrl, token, room, videoIdentity, closable);
             }
             catch (Exception ex) { Log.Log("SlotWatcher", $"Concert slot join failed for room '{room}': {ex.Message}"); }
         });

@@ -124,16 +124,28 @@ public static class ChatServer
             Members = s.Roles.Keys.Select(id => store.Users[id]).Select(u => new { UserId = u.Id, u.Username, u.DisplayName, Status = ChatStore.ShownStatus(u) }).ToList(),
             Groups = store.Groups.Values.Where(g => g.ServerId == sid).Select(g => new { g.Id, g.Name, g.Color }).ToList(),
         })));
-        app.MapPost("/api/v1/servers/{sid}/invites", (HttpContext ctx, string sid) => InServer(ctx, sid, false, (me, s) =>
+        app.MapPatch("/api/v1/servers/{sid}", (HttpContext ctx, string sid, JsonElement b) => InServer(ctx, sid, true, (me, s) =>
         {
-            var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4));
-            store.Invites[code] = s.Id;
-            return Ok(new { code });
+            if (S(b, "name")?.Trim() is not { Length: > 0 } name) return Err(400, "name is required");
+            s.Name = name;
+            return Ok(store.ServerView(s, me.Id));
         }));
+        // An invite may carry an expiry; the body is optional.
+        app.MapPost("/api/v1/servers/{sid}/invites", async (HttpContext ctx, string sid) =>
+        {
+            var b = ctx.Request.ContentLength > 0 ? await ctx.Request.ReadFromJsonAsync<JsonElement>() : default;
+            DateTimeOffset? expires = S(b, "expires_at") is { } e && DateTimeOffset.TryParse(e, out var t) ? t : null;
+            return InServer(ctx, sid, false, (me, s) =>
+            {
+                var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4));
+                store.Invites[code] = (s.Id, expires);
+                return Ok(new { code, link = $"{ctx.Request.Scheme}://{ctx.Request.Host}/invite/{code}", expires_at = expires });
+            });
+        });
         app.MapPost("/api/v1/invites/{code}", (HttpContext ctx, string code) => Authed(ctx, me =>
         {
-            if (!store.Invites.TryGetValue(code, out var sid)) return Err(404, "invite not found");
-            var s = store.Servers[sid];
+            if (!store.Invites.TryGetValue(code, out var invite) || invite.Expires < DateTimeOffset.UtcNow) return Err(404, "invite not found");
+            var s = store.Servers[invite.ServerId];
             s.Roles.TryAdd(me.Id, "member");
             ServerEvent(s, "member.joined", new { ServerId = s.Id, UserId = me.Id });
             return Ok(store.ServerView(s, me.Id));
@@ -158,6 +170,14 @@ public static class ChatServer
             store.Channels[c.Id] = c;
             ServerEvent(s, "channel.created", store.ChannelView(c));
             return Results.Json(store.ChannelView(c), ChatStore.Json, statusCode: 201);
+        }));
+        app.MapPatch("/api/v1/servers/{sid}/channels/{cid}", (HttpContext ctx, string sid, string cid, JsonElement b) => InServer(ctx, sid, true, (me, s) =>
+        {
+            if (!store.Channels.TryGetValue(cid, out var c) || c.ServerId != sid) return Err(404, "channel not found");
+            if (S(b, "name")?.Trim() is { Length: > 0 } name) c.Name = name;
+            if (S(b, "topic") is { } topic) c.Topic = topic;
+            ServerEvent(s, "channel.moved", store.ChannelView(c));
+            return Ok(store.ChannelView(c));
         }));
         app.MapDelete("/api/v1/servers/{sid}/channels/{cid}", (HttpContext ctx, string sid, string cid) => InServer(ctx, sid, true, (me, s) =>
         {

@@ -65,7 +65,7 @@ public sealed class ChatStore
     public readonly Dictionary<string, DmConv> Dms = new();
     public readonly List<DmMsg> DmMessages = new();
     public readonly Dictionary<string, FileRec> Files = new();
-    public readonly Dictionary<string, string> Invites = new();
+    public readonly Dictionary<string, (string ServerId, DateTimeOffset? Expires)> Invites = new();
     public readonly Dictionary<string, HashSet<string>> Voice = new();
     public readonly List<Conn> Conns = new();
 

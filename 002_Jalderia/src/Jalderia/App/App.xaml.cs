@@ -6,7 +6,6 @@ using WinRT;
 
 namespace Jalderia.App
 {
-    [WinRTExposedType(typeof(global::WinRT.Jalderia_AppVtableClasses.Jalderia_App_AppWinRTTypeDetails))]
     public partial class App : Application
     {
         /// <summary>
@@ -14,6 +13,8 @@ namespace Jalderia.App
         /// call.
         /// </summary>
         private Window _window;
+
+        public Window? Window => _window;
 
         public App()
         {

@@ -32,7 +32,7 @@ public sealed class AppState
     public string? ActiveThreadParentId { get; private set; }
 
     public ServerDetail? CurrentServer { get; private set; }
-    public Channel? CurrentChannel { get; private set; }
+    public Channel? CurrentChannel { get; set; }
     public Server? CurrentServerSummary { get; private set; }
 
     /// <summary>Unread message counts per channel id.</summary>
@@ -43,7 +43,7 @@ public sealed class AppState
     public Dictionary<string, HashSet<string>> VoiceUsers { get; } = new();
 
     public HashSet<string> TypingUsers { get; } = new();
-    public string? LastError { get; private set; }
+    public string? LastError { get; set; }
 
     public event Action? ServersChanged;
     public event Action? ChannelsChanged;
@@ -354,6 +354,9 @@ public sealed class AppState
         => await Api.GetAsync<List<AccessPrincipal>>($"/api/v1/servers/{serverId}/channels/{channelId}/access");
     public Task SetChannelAccessAsync(string serverId, string channelId, List<AccessPrincipal> principals)
         => Api.PutAsync($"/api/v1/servers/{serverId}/channels/{channelId}/access", new { principals });
+
+    public async Task<Invite> CreateInviteAsync(string? expiresAt)
+        => await Api.PostAsync<Invite>($"/api/v1/servers/{CurrentServerSummary!.Id}/invites", new { expires_at = expiresAt });
 
     public async Task<Server> CreateServerAsync(string name)
     {

@@ -35,6 +35,8 @@ public sealed class MessageVm : INotifyPropertyChanged
     public string AttachmentUrl { get; init; }
     public string AttachmentName { get; init; }
     public bool HasAttachment => !string.IsNullOrEmpty(AttachmentUrl);
+    /// <summary>The upload's id, the last segment of its /files/ URL.</summary>
+    public string? AttachmentId => AttachmentUrl?.Split('?')[0].Split('/')[^1];
 
     public bool IsImage => HasAttachment &&
                            (AttachmentName?.EndsWith(".png", StringComparison.OrdinalIgnoreCase) == true ||

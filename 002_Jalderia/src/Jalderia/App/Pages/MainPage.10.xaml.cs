@@ -155,7 +155,7 @@ public sealed partial class MainPage : Page
     private async Task EditMessageAsync(MessageVm message)
     {
         var box = new TextBox { Text = message.Body, AcceptsReturn = true,
-            TextWrapping = TextWrapping.Wrap };
+            TextWrapping = TextWrapping.Wrap, MinHeight = 90 };
         var dialog = new ContentDialog
         {
             RequestedTheme = Theme.Element,
@@ -163,6 +163,7 @@ public sealed partial class MainPage : Page
             Content = box,
             PrimaryButtonText = "Save",
             CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
             XamlRoot = XamlRoot,
         };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary)
@@ -190,7 +191,7 @@ public sealed partial class MainPage : Page
         // asking the user.
         core.PermissionRequested += (_, args) =>
             args.State = CoreWebView2PermissionState.Allow;
-        core.WebMessageReceived += OnVoiceMessage;
+        core.WebMessageReceived += VoiceWeb_WebMessageReceived;
         _voiceWebInited = true;
     }
 

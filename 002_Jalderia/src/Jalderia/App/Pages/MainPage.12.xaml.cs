@@ -51,8 +51,14 @@ public sealed partial class MainPage
             AppLog.Write($"voice fullscreen failed: {ex.Message}");
         }
 
-        // The method is async only to fit a Task-returning signature; nothing here actually waits.
-        await Task.CompletedTask;
+        // Native tiles and the web view are cleared together when the fullscreen mode changes. The
+        // page's tile containers are then emptied with a script, and any error from it is ignored.
+        _videoTiles.Clear();
+        _videoHost.Children.Clear();
+        VoiceWeb.Visibility = Visibility.Collapsed;
+        ApplyVideoLayout();
+        try { await VoiceWeb.ExecuteScriptAsync("document.getElementById('remotes').innerHTML='';document.getElementById('self').innerHTML='';"); }
+        catch { }
     }
 
     /// <summary>
@@ -233,7 +239,7 @@ public sealed partial class MainPage
             await ReloadServerStructureAsync().ConfigureAwait(true);
             // The new channel is entered only after the reload, so it is already in the refreshed
             // structure.
-            await EnterChannelAsync(created, announce: true).ConfigureAwait(true);
+            await SelectChannelAsync(created).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

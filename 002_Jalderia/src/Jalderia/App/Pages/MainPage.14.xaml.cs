@@ -114,7 +114,7 @@ public sealed partial class MainPage : Page
         {
             try
             {
-                if (!await AppState.Current.EnsureMediaAuthAsync())
+                if (!AppState.Current.IsAuthenticated)
                 {
                     return;
                 }
@@ -124,7 +124,7 @@ public sealed partial class MainPage : Page
                 picker.FileTypeFilter.Add(".jpeg");
                 picker.FileTypeFilter.Add(".gif");
                 picker.FileTypeFilter.Add(".webp");
-                AppState.InitializePicker(picker);
+                WinRT.Interop.InitializeWithWindow.Initialize(picker, MainWindow.Handle);
                 var file = await picker.PickSingleFileAsync();
                 if (file is null)
                 {
@@ -133,13 +133,10 @@ public sealed partial class MainPage : Page
                 // Disabled only after a file is picked, so cancelling the picker or failing media
                 // auth leaves the button usable; the finally re-enables it on every path.
                 avatarButton!.IsEnabled = false;
-                var info = await MediaApi.UploadFileAsync(file);
-                if (info is not null)
-                {
-                    await AppState.Current.UpdateProfileAsync(avatarKey: info.Key);
-                    UpdateUserBar();
-                    RebuildSidebar();
-                }
+                using (var stream = await file.OpenStreamForReadAsync())
+                    await AppState.Current.UploadAvatarAsync(stream, file.Name, file.ContentType);
+                UpdateUserBar();
+                RebuildSidebar();
             }
             catch (Exception ex)
             {
@@ -170,13 +167,13 @@ public sealed partial class MainPage : Page
         }
 
         var inputBox = new ComboBox { Header = "Microphone" };
-        PopulateDeviceBox(inputBox, Jalderia.Media.AudioDevices.ListInputs(), AppSettings.AudioInputId);
+        FillDeviceBox(inputBox, Jalderia.Media.AudioDevices.ListInputs(), AppSettings.AudioInputId);
 
         var outputBox = new ComboBox { Header = "Speaker" };
-        PopulateDeviceBox(outputBox, Jalderia.Media.AudioDevices.ListOutputs(), AppSettings.AudioOutputId);
+        FillDeviceBox(outputBox, Jalderia.Media.AudioDevices.ListOutputs(), AppSettings.AudioOutputId);
 
         var videoBox = new ComboBox { Header = "Camera" };
-        PopulateDeviceBox(videoBox, videoInputs, AppSettings.VideoInputId);
+        FillDeviceBox(videoBox, videoInputs, AppSettings.VideoInputId);
 
         var codecBox = new ComboBox { Header = "Video codec (camera + screen share)" };
         string[] codecLabels = { "VP8", "H264", "VP9", "AV1" };
@@ -262,7 +259,7 @@ public sealed partial class MainPage : Page
         {
             // The name is trimmed before sending; an all-whitespace entry is sent as an empty
             // string.
-            await AppState.Current.UpdateProfileAsync(displayName: nameBox.Text.Trim(), manualStatus: status);
+            await AppState.Current.UpdateProfileAsync(displayName: nameBox.Text.Trim(), status: status);
             UpdateUserBar();
             RebuildSidebar();
         }

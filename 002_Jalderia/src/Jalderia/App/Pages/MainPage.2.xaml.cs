@@ -77,7 +77,7 @@ public sealed partial class MainPage : Page
         if (name == null) return;
         // After the workspace is created, the list is reloaded from the server rather than patched
         // locally. API failures are swallowed here, with no status message.
-        try { await ApiClient.CreateServerAsync(name); await RefreshServersAsync(); }
+        try { await AppState.Current.CreateServerAsync(name); await RefreshServersAsync(); }
         catch (ApiException) { }
     }
 
@@ -111,7 +111,7 @@ public sealed partial class MainPage : Page
             if (_collapsedSections.Contains(category.Id)) continue;
             foreach (var ch in state.Channels.Where(c => c.CategoryId == category.Id)
                                             .OrderBy(c => c.PositionInCategory).ThenBy(c => c.Name))
-                AddChannelRow(ch);
+                AddChannelRow(SidebarStack, ch, MinIndentPx, category.Id, true, IsVoice(ch), false, state.CurrentChannel?.Id == ch.Id);
         }
 
         // Uncategorized (or categories that no longer exist).
@@ -124,7 +124,7 @@ public sealed partial class MainPage : Page
             // with "__". Its collapsed state is stored in the same set as the categories.
             AddSectionHeader("__channels", "CHANNELS");
             if (!_collapsedSections.Contains("__channels"))
-                foreach (var ch in loose) AddChannelRow(ch);
+                foreach (var ch in loose) AddChannelRow(SidebarStack, ch, MinIndentPx, "__channels", false, IsVoice(ch), false, state.CurrentChannel?.Id == ch.Id);
         }
 
         // The "New category" row appears only for users who can manage channels. It sits after all
@@ -228,24 +228,24 @@ public sealed partial class MainPage : Page
         string? name = await Prompt.AskAsync(this, type == "voice" ? "Create voice channel" : "Create text channel", placeholder: type == "voice" ? "general" : "new-channel");
         // Cancel returns null and blank input is ignored. The name is trimmed before it is sent.
         if (name == null || string.IsNullOrWhiteSpace(name)) return;
-        try { await ApiClient.CreateChannelAsync(name.Trim(), type, categoryId); await RefreshStructureAsync(); }
-        catch (ApiException ex) { AppState.Current.StatusMessage = ex.Message; }
+        try { await AppState.Current.CreateChannelAsync(AppState.Current.CurrentServerSummary!.Id, name.Trim(), type, categoryId); await ReloadServerStructureAsync(); }
+        catch (ApiException ex) { AppState.Current.LastError = ex.Message; }
     }
 
     private async Task ShowCreateCategoryDialogAsync()
     {
         string? name = await Prompt.AskAsync(this, "Create category", placeholder: "category name");
         if (name == null || string.IsNullOrWhiteSpace(name)) return;
-        try { await ApiClient.CreateCategoryAsync(name.Trim()); await RefreshStructureAsync(); }
-        catch (ApiException ex) { AppState.Current.StatusMessage = ex.Message; }
+        try { await AppState.Current.CreateCategoryAsync(AppState.Current.CurrentServerSummary!.Id, name.Trim()); await ReloadServerStructureAsync(); }
+        catch (ApiException ex) { AppState.Current.LastError = ex.Message; }
     }
 
     private async Task ShowRenameCategoryDialogAsync(string categoryId)
     {
         string? name = await Prompt.AskAsync(this, "Rename category", placeholder: "category name");
         if (name == null || string.IsNullOrWhiteSpace(name)) return;
-        try { await ApiClient.UpdateCategoryAsync(categoryId, name.Trim()); await RefreshStructureAsync(); }
-        catch (ApiException ex) { AppState.Current.StatusMessage = ex.Message; }
+        try { await AppState.Current.RenameCategoryAsync(AppState.Current.CurrentServerSummary!.Id, categoryId, name.Trim()); await ReloadServerStructureAsync(); }
+        catch (ApiException ex) { AppState.Current.LastError = ex.Message; }
     }
 
     private async Task DeleteCategoryWithConfirmAsync(string categoryId)
@@ -253,8 +253,8 @@ public sealed partial class MainPage : Page
         var ok = await Prompt.ConfirmAsync(this, "Delete category", "Delete this category? Its channels will become ungrouped.", danger: true);
         // Only an explicit true continues. A dismissed dialog (null) counts as a cancel.
         if (ok != true) return;
-        try { await ApiClient.DeleteCategoryAsync(categoryId); await RefreshStructureAsync(); }
-        catch (ApiException ex) { AppState.Current.StatusMessage = ex.Message; }
+        try { await AppState.Current.DeleteCategoryAsync(AppState.Current.CurrentServerSummary!.Id, categoryId); await ReloadServerStructureAsync(); }
+        catch (ApiException ex) { AppState.Current.LastError = ex.Message; }
     }
 
     private async Task DeleteChannelWithConfirmAsync(Channel channel)
@@ -263,11 +263,11 @@ public sealed partial class MainPage : Page
         if (ok != true) return;
         try
         {
-            await ApiClient.DeleteChannelAsync(channel.Id);
+            await AppState.Current.DeleteChannelAsync(AppState.Current.CurrentServerSummary!.Id, channel.Id);
             var state = AppState.Current;
             // The channel is removed locally only after the server delete succeeds, so a failed
             // call leaves the list unchanged. This avoids a full structure refresh.
-            state.Channels = state.Channels.Where(c => c.Id != channel.Id).ToList();
+            foreach (var gone in state.Channels.Where(c => c.Id == channel.Id).ToList()) state.Channels.Remove(gone);
             // If the deleted channel was open, the selection and the message pane are cleared, so
             // no messages remain from a channel that no longer exists.
             if (state.CurrentChannel?.Id == channel.Id)
@@ -277,7 +277,7 @@ public sealed partial class MainPage : Page
             }
             RebuildSidebar();
         }
-        catch (ApiException ex) { AppState.Current.StatusMessage = ex.Message; }
+        catch (ApiException ex) { AppState.Current.LastError = ex.Message; }
     }
 
     private void AddNewCategoryRow()

@@ -115,7 +115,7 @@ public sealed partial class MainPage : Page
         UpdateButton.Visibility = Visibility.Visible;
     }
 
-    async void UpdateButton_Click(object sender, RoutedEventArgs e) => await AppUpdates.StartUpdateAsync();
+    void UpdateButton_Click(object sender, RoutedEventArgs e) => CheckForUpdate();
 
     // ---------- user bar ----------
 
@@ -255,7 +255,7 @@ public sealed partial class MainPage : Page
             var join = new Button { Content = "Join Voice", Background = new SolidColorBrush(Green), Foreground = new SolidColorBrush(Colors.White), FontWeight = FontWeights.SemiBold, Padding = new Thickness(24, 8, 24, 8), HorizontalAlignment = HorizontalAlignment.Center };
             // The sidebar and views are rebuilt even after a failed join, so the UI reflects
             // whatever state the join attempt left behind.
-            join.Click += async (_, _) => { try { await JoinVoiceWebAsync(channel); } catch (Exception ex) { AppLog.Write($"voice join failed: {ex}"); } RebuildSidebar(); RefreshViews(); };
+            join.Click += async (_, _) => { try { await AppState.Current.JoinVoiceAsync(channel); } catch (Exception ex) { AppLog.Write($"voice join failed: {ex}"); } RebuildSidebar(); RefreshViews(); };
             idle.Children.Add(join);
             VoiceArea.Children.Add(idle);
             return;

@@ -385,7 +385,7 @@ public sealed partial class MainPage : Page
         foreach (var emoji in new[] { "👍", "❤️", "😂", "🎉", "👀" })
         {
             var item = new MenuFlyoutItem { Text = emoji, FontSize = 16 };
-            item.Click += (_, _) => AppState.Current.ReactAsync(message, emoji);
+            item.Click += (_, _) => AppState.Current.SendReactionAsync(message, emoji);
             menu.Items.Add(item);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -399,7 +399,7 @@ public sealed partial class MainPage : Page
                 var button = new Button { Content = emoji, FontSize = 18, Width = 40, Height = 40, Padding = new Thickness(0) };
                 // Copies the loop value for the closure.
                 var picked = emoji;
-                button.Click += (_, _) => { AppState.Current.ReactAsync(message, picked); emojiPicker.Hide(); };
+                button.Click += (_, _) => { AppState.Current.SendReactionAsync(message, picked); emojiPicker.Hide(); };
                 grid.Items.Add(button);
             }
             emojiPicker.Content = grid;
@@ -408,7 +408,7 @@ public sealed partial class MainPage : Page
         menu.Items.Add(picker);
         menu.Items.Add(new MenuFlyoutSeparator());
         var reply = new MenuFlyoutItem { Text = "Reply in thread" };
-        reply.Click += (_, _) => AppState.Current.OpenThread(message);
+        reply.Click += (_, _) => AppState.Current.OpenThreadAsync(message);
         menu.Items.Add(reply);
         // Edit and delete are offered only for your own messages, and never in DMs.
         if (message.IsMine && !AppState.Current.IsDmActive)
@@ -418,23 +418,10 @@ public sealed partial class MainPage : Page
             edit.Click += async (_, _) => await EditMessageAsync(message);
             menu.Items.Add(edit);
             var delete = new MenuFlyoutItem { Text = "Delete message" };
-            delete.Click += async (_, _) => await AppState.Current.DeleteAsync(message);
+            delete.Click += async (_, _) => await AppState.Current.DeleteMessageAsync(message);
             menu.Items.Add(delete);
         }
         menu.ShowAt((FrameworkElement)sender);
-    }
-
-    private async System.Threading.Tasks.Task EditMessageAsync(MessageVm message)
-    {
-        var input = new TextBox { Text = message.Content, AcceptsReturn = true, TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap, MinHeight = 90 };
-        var dialog = new ContentDialog
-        {
-            Title = "Edit message", XamlRoot = XamlRoot,
-            Content = input, PrimaryButtonText = "Save", CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-        };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-            await AppState.Current.EditAsync(message, input.Text);
     }
 
     private void UserBar_Tapped(object sender, TappedRoutedEventArgs e)
@@ -525,17 +512,7 @@ public sealed partial class MainPage : Page
         // than from a file URL.
         VoiceWeb.CoreWebView2.SetVirtualHostNameToFolderMapping(
             "jalderia.voice", "Web", Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
-        VoiceWeb.CoreWebView2.WebMessageReceived += (s, args) =>
-        {
-            try
-            {
-                // Malformed messages from the page are logged and dropped, so they never throw
-                // into the WebView2 event.
-                using var doc = System.Text.Json.JsonDocument.Parse(args.WebMessageAsJson);
-                VoiceJs_Received(doc.RootElement);
-            }
-            catch (Exception ex) { AppLog.Write($"voice message: {ex.Message}"); }
-        };
+        VoiceWeb.CoreWebView2.WebMessageReceived += VoiceWeb_WebMessageReceived;
         _voiceWebReady = true;
     }
 
@@ -572,20 +549,6 @@ public sealed partial class MainPage : Page
         });
         // The page receives the SelvaTo url and token as a JSON message of type "connect".
         VoiceWeb.CoreWebView2.PostWebMessageAsJson(payload);
-        await System.Threading.Tasks.Task.CompletedTask;
-    }
-
-    private async System.Threading.Tasks.Task SetVoiceFullscreenAsync(bool on)
-    {
-        _voiceFullscreen = on;
-        // Native tiles and the web view are cleared together when the fullscreen mode changes. The
-        // page's tile containers are then emptied with a script, and any error from it is ignored.
-        _videoTiles.Clear();
-        _videoHost.Children.Clear();
-        VoiceWeb.Visibility = Visibility.Collapsed;
-        ApplyVideoLayout();
-        try { await VoiceWeb.ExecuteScriptAsync("document.getElementById('remotes').innerHTML='';document.getElementById('self').innerHTML='';"); }
-        catch { }
         await System.Threading.Tasks.Task.CompletedTask;
     }
 }

@@ -152,10 +152,10 @@ public sealed partial class MainPage : Page
                 return;
             }
 
-            var (item, targetName, frameRate) = await PickCaptureTargetAsync();
+            var (item, targetName, _) = await PickCaptureTargetAsync();
             if (item == null) return;
 
-            _screenSource = await AppState.Current.PublishScreenVideoAsync(item.Size.Width, item.Size.Height, frameRate);
+            _screenSource = await AppState.Current.PublishScreenVideoAsync(item.Size.Width, item.Size.Height);
             // The source is captured into a local so the frame handler keeps using this share's
             // source even after _screenSource is reset.
             var source = _screenSource;
@@ -164,7 +164,7 @@ public sealed partial class MainPage : Page
             _localPreviewImage.Source = _localPreviewSource;
             AddVideoTile("local", _localPreviewImage, "You · screen");
             // The capture rate comes from the app settings, clamped to 1–60. The frame rate the
-            // picker returns is passed only to PublishScreenVideoAsync.
+            // picker returns is not a process id, so the share's audio is system loopback.
             var desiredFps = Math.Clamp(AppSettings.VideoFps, 1, 60);
             _screenCapture = new ScreenCapture(item, desiredFps);
             _screenCapture.Frame += (rgba, w, h) =>
@@ -527,8 +527,7 @@ public sealed partial class MainPage : Page
     {
         try
         {
-            var dialog = new Native.WinUI.Dialogs.UserSettingsDialog { XamlRoot = XamlRoot };
-            await dialog.ShowAsync();
+            OpenUserSettings();
         }
         catch (Exception ex)
         {
@@ -541,8 +540,7 @@ public sealed partial class MainPage : Page
     {
         try
         {
-            var dialog = new Native.WinUI.Dialogs.ChangelogDialog { XamlRoot = XamlRoot };
-            await dialog.ShowAsync();
+            OnWhatsNew(sender, e);
         }
         catch (Exception ex)
         {

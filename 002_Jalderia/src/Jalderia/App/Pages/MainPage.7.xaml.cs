@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Jalderia.Media.Windows;
 using Windows.Storage.Pickers;
 using System.Threading.Tasks;
 using Velopack;
@@ -376,7 +375,7 @@ public sealed partial class MainPage : Page
             stack.Children.Add(new TextBlock
             {
                 Text = "Organise members into groups. Each group gets a folder in the sidebar; members can belong to several, and users with no group show in an ungrouped category.",
-                FontSize = f, Foreground = new SolidColorBrush(TextMuted),
+                FontSize = f, Foreground = new SolidColorBrush(TextDim),
                 TextWrapping = TextWrapping.Wrap, MaxWidth = 460d,
             });
             stack.Children.Add(groupList);

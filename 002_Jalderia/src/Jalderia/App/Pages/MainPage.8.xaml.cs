@@ -65,7 +65,7 @@ public sealed partial class MainPage
             if (selected is null) return;
 
             var colorRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            foreach (var color in GroupColorPalette)
+            foreach (var color in GroupColors)
             {
                 var swatch = new Button
                 {
@@ -123,7 +123,7 @@ public sealed partial class MainPage
             if (state.CurrentServer?.Members is { } members)
             {
                 foreach (var member in members)
-                    picker.Items.Add(new ComboBoxItem { Content = member.Name, Tag = member.Id });
+                    picker.Items.Add(new ComboBoxItem { Content = DisplayNameFor(member.UserId), Tag = member.UserId });
             }
             details.Children.Add(picker);
 
@@ -178,7 +178,7 @@ public sealed partial class MainPage
 
         panel.Children.Add(new TextBlock { Text = "Color", Opacity = 0.7, FontSize = 13 });
         var swatchRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        foreach (var color in GroupColorPalette)
+        foreach (var color in GroupColors)
         {
             var b = new Button
             {
@@ -229,10 +229,7 @@ public sealed partial class MainPage
                 await AppState.Current.CreateGroupAsync(
                     summary.Id,
                     nameBox.Text!,
-                    newColor,
-                    (int)priorityBox.Value,
-                    hoistedBox.IsOn,
-                    mentionableBox.IsOn);
+                    newColor);
                 // Rebuilding the dialog re-reads the groups and resets the form fields.
                 await ShowGroupManagerDialogAsync();
             }
@@ -476,7 +473,7 @@ public sealed partial class MainPage
                 // index 4 sends 3. A channel from another section has index -1 and takes the
                 // target index unchanged.
                 var adjustedIndex = draggedIndex >= 0 && draggedIndex < targetIndex ? targetIndex - 1 : targetIndex;
-                await state.MoveChannelAsync(server.Id, draggedId, channel.CategoryId, adjustedIndex, null);
+                await state.MoveChannelAsync(server.Id, draggedId, channel.CategoryId, adjustedIndex);
                 await ReloadServerStructureAsync();
             }
             catch (Exception ex)

@@ -157,6 +157,8 @@ public sealed partial class MainPage
         // The width is capped so long notes wrap instead of widening the dialog.
         var panel = new StackPanel { Spacing = 12 };
         panel.MaxWidth = 560;
+        var builder = new ChangelogBuilder { panel = panel };
+        void Line(string version, string date, string[] items) => AddChangelogRelease(version, date, items, ref builder);
         Line("3.0.61", "October 2026", new[] { "macOS uses a single-window scene with a deterministic default size instead of WindowGroup restoration." });
         Line("3.0.70", "October 2026", new[] { "Restores the standard macOS application menu with Quit (Cmd-Q) and fixes old channel image URLs that expired at midnight." });
         Line("3.0.69", "October 2026", new[] { "Fixes the stale Windows version display and adds the missing macOS release notes. This build reports 3.0.69." });

@@ -44,9 +44,9 @@ public sealed partial class MainPage : Page
     private SoftwareBitmapSource? _localPreviewSource;
     private DateTime _lastPreviewTick = DateTime.MinValue;
     private readonly Grid _videoHost = new() { MaxWidth = 940, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 14) };
-    private readonly List<(Border, Image, string)> _videoTiles = new();
+    private readonly List<(Border Tile, Image Image, string Key)> _videoTiles = new();
     private readonly List<VideoPumpEntry> _videoStreams = new();
-    private DispatcherQueueTimer? _videoTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _videoTimer;
     private readonly HashSet<string> _collapsedSections = new();
     private readonly CancellationTokenSource _videoCts = new();
     private ScreenCapture? _screenCapture;
@@ -68,6 +68,7 @@ public sealed partial class MainPage : Page
         var server = AppState.Current.CurrentServerSummary;
         if (server is null) return;
         var dialog = new WorkspaceSettingsDialog(server);
+        dialog.Body.Children.Add(GroupsSection(server.Id));
         dialog.XamlRoot = XamlRoot;
         // Secondary result is treated as a rename having been saved, so the displayed name is
         // refreshed.
@@ -78,9 +79,7 @@ public sealed partial class MainPage : Page
 
     private async Task ShowChannelAccessAsync(Channel channel)
     {
-        var dialog = new ChannelAccessDialog(channel);
-        dialog.XamlRoot = XamlRoot;
-        await dialog.ShowAsync();
+        await LoadJalderiaGroupsAndAccessAsync(channel);
     }
 
     // ── Theme ─────────────────────────────────────────────────────────

@@ -488,6 +488,10 @@ public sealed partial class MainPage
         renameItem.Click += async (_, _) => await ShowRenameChannelDialogAsync(channel.Id);
         channelMenu.Items.Add(renameItem);
 
+        var accessItem = new MenuFlyoutItem { Text = "Channel access…" };
+        accessItem.Click += async (_, _) => await ShowChannelAccessAsync(channel);
+        channelMenu.Items.Add(accessItem);
+
         if (channel.Type == ChannelType.Stage)
         {
             var topicItem = new MenuFlyoutItem { Text = "Edit stage topic…" };

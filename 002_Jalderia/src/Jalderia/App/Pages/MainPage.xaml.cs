@@ -133,6 +133,9 @@ public sealed partial class MainPage : Page
             state.VideoTrackSubscribed += OnVideoTrackSubscribed;
             state.Voice.VideoTrackUnsubscribed += OnVideoTrackUnsubscribed;
             state.Voice.ParticipantLeft += OnParticipantLeft;
+            // Files dropped on the window: through OLE drag-drop, or WM_DROPFILES where OLE can't reach.
+            FileDropTarget.FilesDropped += Window_FilesDropped;
+            MainWindow.FilesDropped += OnWmDropFiles;
             WireComposer(TextComposer);
             WireComposer(DmComposer);
             WireComposer(VoiceComposer);
@@ -184,6 +187,8 @@ public sealed partial class MainPage : Page
         state.VideoTrackSubscribed -= OnVideoTrackSubscribed;
         state.Voice.VideoTrackUnsubscribed -= OnVideoTrackUnsubscribed;
         state.Voice.ParticipantLeft -= OnParticipantLeft;
+        FileDropTarget.FilesDropped -= Window_FilesDropped;
+        MainWindow.FilesDropped -= OnWmDropFiles;
         // Cleared so the next Loaded re-subscribes and re-wires the composers.
         _subscribed = false;
     }

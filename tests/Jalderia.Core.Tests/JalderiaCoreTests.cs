@@ -90,6 +90,57 @@ public class JalderiaCoreTests
     }
 
     [Fact]
+    public async Task UploadedAttachment_TravelsWithTheMessage_AndIsServedWithTheToken()
+    {
+        await using var server = await ChatServerFixture.StartAsync();
+        var (api, auth, _) = await server.SignUpAsync("sam");
+        var s = await api.PostAsync<Server>("/api/v1/servers", new { name = "Art" });
+        var channel = (await api.GetAsync<ServerDetail>($"/api/v1/servers/{s.Id}")).Channels.Single();
+        var file = await api.UploadAsync<UploadedFile>("/api/v1/media/upload", new MemoryStream(new byte[] { 1, 2, 3 }), "a.png", "image/png");
+        Assert.Equal(("a.png", "image/png"), (file.Filename, file.ContentType));
+
+        var echoed = false;
+        var ws = Socket(auth);
+        ws.Message += (t, _) => echoed |= t == "message.new";
+        ws.Start();
+        await WaitUntil(() => ws.IsConnected);
+        await ws.SendAsync("message.send", new { channel_id = channel.Id, content_html = "", attachment_url = file.Url, attachment_filename = file.Filename, attachment_content_type = file.ContentType });
+        await WaitUntil(() => echoed);
+        var sent = (await api.GetAsync<List<Message>>($"/api/v1/channels/{channel.Id}/messages")).Single();
+        Assert.Equal(file.Url, sent.Attachment!.Url);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await api.GetBytesAsync(sent.Attachment.Url));
+        await ws.StopAsync();
+    }
+
+    [Fact]
+    public async Task DirectMessage_ReachesTheOtherMember_AndAnEmptyOneIsRefused()
+    {
+        await using var server = await ChatServerFixture.StartAsync();
+        var (aApi, _, _) = await server.SignUpAsync("ana");
+        var s = await aApi.PostAsync<Server>("/api/v1/servers", new { name = "Duo" });
+        var invite = await aApi.PostAsync<Invite>($"/api/v1/servers/{s.Id}/invites", new { expires_at = DateTimeOffset.UtcNow.AddHours(1).ToString("O") });
+        var (bApi, b, _) = await server.SignUpAsync("bo");
+        await bApi.PostAsync($"/api/v1/invites/{invite.Code}", null);
+        var received = new ConcurrentQueue<(string Type, JsonElement Data)>();
+        var ws = Socket(b);
+        ws.Message += (t, d) => received.Enqueue((t, d));
+        ws.Start();
+        await WaitUntil(() => ws.IsConnected);
+
+        var conv = await aApi.PostAsync<DMConversation>("/api/v1/dm", new { user_id = b.Session!.UserId, server_id = s.Id });
+        Assert.Equal("bo", conv.User.Username);
+        await aApi.PostAsync<DMMessage>($"/api/v1/dm/{conv.Id}/messages", new { content_html = "hey" });
+        await WaitUntil(() => received.Any(r => r.Type == "dm.new"));
+        var dm = received.First(r => r.Type == "dm.new").Data.Deserialize<DMMessage>()!;
+        Assert.Equal((conv.Id, "hey", "ana"), (dm.ConversationId, dm.Content, dm.Author.Username));
+        Assert.Equal(conv.Id, (await bApi.GetAsync<List<DMConversation>>($"/api/v1/dm?server_id={s.Id}")).Single().Id);
+
+        var e = await Assert.ThrowsAsync<ApiException>(() => aApi.PostAsync<DMMessage>($"/api/v1/dm/{conv.Id}/messages", new { content_html = " " }));
+        Assert.Equal("empty message", e.Message);
+        await ws.StopAsync();
+    }
+
+    [Fact]
     public async Task Socket_ComesBackAfterTheServerDropsIt()
     {
         await using var server = await ChatServerFixture.StartAsync();

@@ -122,8 +122,10 @@ public sealed partial class MainPage
         {
             var name = string.IsNullOrWhiteSpace(member.DisplayName) ? member.Username : member.DisplayName;
             var row = SidebarButton(name, false, false);
+            var label = (UIElement)row.Content;
             var dot = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), Background = new SolidColorBrush(StatusColor(member.Status)), VerticalAlignment = VerticalAlignment.Center };
-            row.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { dot, (UIElement)row.Content } };
+            row.Content = null;
+            row.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { dot, label } };
             row.Click += (_, _) => ShowMemberPopover(row, member);
             SidebarStack.Children.Add(row);
         }

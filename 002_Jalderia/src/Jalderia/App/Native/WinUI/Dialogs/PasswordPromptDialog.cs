@@ -16,7 +16,7 @@ public sealed class PasswordPromptDialog : ContentDialog
     private readonly TextBlock _description = new() { TextWrapping = TextWrapping.Wrap };
     private readonly ToggleSwitch _option = new();
     private readonly TextBlock _hint = new() { FontSize = 11, Opacity = 0.7, TextWrapping = TextWrapping.Wrap };
-    private readonly ComboBox _expiry = new() { Visibility = Visibility.Collapsed, SelectedIndex = 0 };
+    private readonly ComboBox _expiry = new() { Visibility = Visibility.Collapsed };
     private string _variant = "";
 
     public PasswordPromptDialog()

@@ -237,14 +237,13 @@ public static class Engine
         var samples = new ReadOnlySpan<short>((void*)b.DataPtr, checked((int)(b.SamplesPerChannel * b.NumChannels))).ToArray();
         foreach (var s in StreamsOf(Handles.Get<AudioSourceObj>(r.SourceHandle)))
         {
-            var outFrames = (int)((long)b.SamplesPerChannel * s.SampleRate / Math.Max(b.SampleRate, 1));
             var converted = Media.Resample(samples, (int)b.NumChannels, (int)b.SampleRate, (int)s.Channels, (int)s.SampleRate);
             var bytes = new byte[converted.Length * 2];
             Buffer.BlockCopy(converted, 0, bytes, 0, bytes.Length);
             Events.Send(new FfiEvent { StreamEvent = new StreamEvent
             {
                 StreamHandle = s.Handle,
-                AudioFrame = new AudioFrameData { Data = ByteString.CopyFrom(bytes), NumChannels = s.Channels, SampleRate = s.SampleRate, SamplesPerChannel = (uint)outFrames },
+                AudioFrame = new AudioFrameData { Data = ByteString.CopyFrom(bytes), NumChannels = s.Channels, SampleRate = s.SampleRate, SamplesPerChannel = (uint)(converted.Length / Math.Max(s.Channels, 1)) },
             } });
         }
         Callback(r.RequestAsyncId);

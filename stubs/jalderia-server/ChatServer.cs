@@ -83,7 +83,7 @@ public static class ChatServer
         }));
         app.MapPut("/api/v1/users/me/status", (HttpContext ctx, JsonElement b) => Authed(ctx, me =>
         {
-            if (S(b, "status") is not ("online" or "idle" or "dnd" or "hidden") ) return Err(400, "unknown status");
+            if (S(b, "status") is not ("online" or "away" or "busy" or "hidden") ) return Err(400, "unknown status");
             me.Status = S(b, "status")!;
             store.Presence(me);
             return Results.NoContent();
@@ -97,7 +97,7 @@ public static class ChatServer
             {
                 if (rec is null) return Err(400, "the avatar field is missing");
                 store.Files[rec.Id] = rec;
-                me.AvatarUrl = "/files/" + rec.Id;
+                me.AvatarUrl = "/avatars/" + rec.Id;
                 return Ok(new { me.AvatarUrl });
             });
         });
@@ -133,7 +133,7 @@ public static class ChatServer
         // An invite may carry an expiry; the body is optional.
         app.MapPost("/api/v1/servers/{sid}/invites", async (HttpContext ctx, string sid) =>
         {
-            var b = ctx.Request.ContentLength > 0 ? await ctx.Request.ReadFromJsonAsync<JsonElement>() : default;
+            var b = ctx.Request.HasJsonContentType() ? await ctx.Request.ReadFromJsonAsync<JsonElement>() : default;
             DateTimeOffset? expires = S(b, "expires_at") is { } e && DateTimeOffset.TryParse(e, out var t) ? t : null;
             return InServer(ctx, sid, false, (me, s) =>
             {
@@ -195,7 +195,7 @@ public static class ChatServer
             var siblings = store.Channels.Values.Where(x => x.ServerId == sid && x.CategoryId == c.CategoryId && x != c)
                 .OrderBy(x => x.PositionInCategory).ToList();
             siblings.Insert(Math.Clamp(I(b, "position") ?? siblings.Count, 0, siblings.Count), c);
-            for (var i = 0; i < siblings.Count; i++) siblings[i].PositionInCategory = i;
+            for (var i = 0; i < siblings.Count; i++) siblings[i].PositionInCategory = siblings[i].Position = i;
             ServerEvent(s, "channel.moved", store.ChannelView(c));
             return Ok(store.ChannelView(c));
         }));
@@ -358,6 +358,13 @@ public static class ChatServer
             store.Files.TryGetValue(id, out var f) ? Results.File(f.Data, f.ContentType, f.Filename) : Err(404, "file not found"));
         app.MapGet("/api/v1/media/{id}/content", (HttpContext ctx, string id) => FileResult(ctx, id));
         app.MapGet("/files/{id}", (HttpContext ctx, string id) => FileResult(ctx, id));
+        // The app loads avatars as plain image URLs, with no token.
+        app.MapGet("/avatars/{id}", (string id) =>
+        {
+            lock (store)
+                return store.Users.Values.Any(u => u.AvatarUrl == "/avatars/" + id) && store.Files.TryGetValue(id, out var f)
+                    ? Results.File(f.Data, f.ContentType) : Err(404, "avatar not found");
+        });
 
         // ---------- realtime ----------
         app.Map("/api/v1/ws", async (HttpContext ctx) =>

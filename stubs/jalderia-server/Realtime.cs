@@ -108,7 +108,7 @@ public static class Realtime
             }
             case "presence.update":
             {
-                if (S(d, "status") is not ("online" or "idle" or "dnd" or "hidden") ) return "unknown status";
+                if (S(d, "status") is not ("online" or "away" or "busy" or "hidden") ) return "unknown status";
                 user.Status = S(d, "status")!;
                 store.Presence(user);
                 return "";

@@ -12,7 +12,7 @@ public sealed class Session
     [JsonPropertyName("username")] public string Username { get; set; } = "";
     [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
     [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
-    /// <summary>The status the user picked (online, idle, dnd, hidden); null until one is picked.</summary>
+    /// <summary>The status the user picked (online, away, busy, hidden); null until one is picked.</summary>
     [JsonPropertyName("manual_status")] public string? ManualStatus { get; set; }
 }
 

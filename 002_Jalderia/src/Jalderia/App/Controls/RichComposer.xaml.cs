@@ -82,9 +82,8 @@ public sealed partial class RichComposer : UserControl
         Drop += Composer_Drop;
         EditorBox.AllowDrop = true;
         EditorBox.DragOver += Composer_DragOver;
-        EditorBox.Drop += Composer_Drop;
-        // The handlers are registered a second time with handledEventsToo so they still run after
-        // RichEditBox has marked drag events handled for its own text drop.
+        // The drop handler is registered once, with handledEventsToo, so it still runs after
+        // RichEditBox has marked the drop handled for its own text drop.
         EditorBox.AddHandler(UIElement.DragOverEvent, new DragEventHandler(Composer_DragOver), true);
         EditorBox.AddHandler(UIElement.DropEvent, new DragEventHandler(Composer_Drop), true);
     }
@@ -101,25 +100,25 @@ public sealed partial class RichComposer : UserControl
         {
             if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
             {
+                // Handled is set before the first await, so the drop stops here: the editor does
+                // not also insert it as text and the page's drop handler does not upload it again.
+                e.Handled = true;
                 var items = await e.DataView.GetStorageItemsAsync();
                 // An empty item list falls through to the bitmap check rather than ending the
                 // drop.
                 if (items.Count > 0)
                 {
-                    // Handled is set before the event is raised so the editor does not also insert
-                    // the dropped content as text.
-                    e.Handled = true;
                     FilesDropped?.Invoke(items);
                     return;
                 }
             }
             if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap))
             {
+                e.Handled = true;
                 var bitmap = await e.DataView.GetBitmapAsync();
                 using var stream = await bitmap.OpenReadAsync();
                 using var memory = new System.IO.MemoryStream();
                 await stream.AsStreamForRead().CopyToAsync(memory);
-                e.Handled = true;
                 ImagePasted?.Invoke(memory.ToArray());
             }
         }

@@ -60,6 +60,7 @@ public sealed partial class MainPage : Page
         _screenCapture?.Dispose();
         _screenCapture = null;
         _screenSource = null;
+        ShareButton.Content = "Share Screen";
         RemoveVideoTile("local");
         _localPreviewImage = null;
         _localPreviewSource = null;

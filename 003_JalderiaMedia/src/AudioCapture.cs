@@ -17,6 +17,7 @@ public sealed class AudioCapture : IDisposable
     private readonly IWaveIn _waveIn;
     private readonly ISampleProvider _provider;
     private readonly float[] _floatBuffer = new float[FrameSamples];
+    private readonly SemaphoreSlim _captured = new(0);
     private readonly CancellationTokenSource _cts = new();
     private readonly Task _readLoop;
 
@@ -39,7 +40,11 @@ public sealed class AudioCapture : IDisposable
             ? (device != null ? new WasapiLoopbackCapture(device) : new WasapiLoopbackCapture())
             : (device != null ? new WasapiCapture(device) : new WasapiCapture());
 
-        ISampleProvider provider = new WaveInProvider(_waveIn).ToSampleProvider();
+        // The device's audio is buffered as it arrives; a read returns only what was captured,
+        // with no zero padding, and each arrival wakes the read loop.
+        var captured = new BufferedWaveProvider(_waveIn.WaveFormat) { ReadFully = false, DiscardOnBufferOverflow = true };
+        _waveIn.DataAvailable += (_, e) => { captured.AddSamples(e.Buffer, 0, e.BytesRecorded); _captured.Release(); };
+        ISampleProvider provider = captured.ToSampleProvider();
 
         // Downmix to mono.
         if (_waveIn.WaveFormat.Channels == 2)
@@ -71,23 +76,39 @@ public sealed class AudioCapture : IDisposable
     private void ReadLoop()
     {
         var pcm = new short[FrameSamples];
+        var filled = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var due = TimeSpan.Zero;
         while (!_cts.IsCancellationRequested)
         {
             try
             {
-                int read = _provider.Read(_floatBuffer, 0, FrameSamples);
-                // A zero read retries at once with no delay, so this loop relies on the provider
-                // blocking until data arrives.
-                if (read <= 0) continue;
+                // When everything captured has been read, the loop waits for the device's next
+                // arrival; with nothing left to catch up on, the next frame is due no earlier
+                // than then.
+                int read = _provider.Read(_floatBuffer, 0, FrameSamples - filled);
+                if (read <= 0)
+                {
+                    _captured.Wait(_cts.Token);
+                    if (due < clock.Elapsed) due = clock.Elapsed;
+                    continue;
+                }
                 for (int i = 0; i < read; i++)
                 {
                     float v = _floatBuffer[i];
                     if (v > 1f) v = 1f; else if (v < -1f) v = -1f;
-                    pcm[i] = (short)(v * 32767f);
+                    pcm[filled + i] = (short)(v * 32767f);
                 }
-                // The tail past a short read is zeroed so stale samples from the previous frame
-                // are not sent.
-                for (int i = read; i < FrameSamples; i++) pcm[i] = 0;
+                // A frame goes out only once all its samples have been captured.
+                filled += read;
+                if (filled < FrameSamples) continue;
+                filled = 0;
+                // The device hands its audio over in bursts (WASAPI polls about every 50 ms). The
+                // frames of a burst go out 10 ms apart, the rate they were captured at, so a send
+                // still running does not make the next frame be dropped.
+                var wait = due - clock.Elapsed;
+                if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+                due += TimeSpan.FromMilliseconds(10);
                 // A fresh copy is handed out because pcm is reused on the next pass.
                 Frame?.Invoke(pcm.ToArray());
             }

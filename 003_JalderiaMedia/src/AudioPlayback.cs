@@ -1,24 +1,21 @@
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace Jalderia.Media;
 
 /// <summary>
-/// Buffered playback of remote mono 48 kHz PCM16 audio to the chosen output device.
+/// Buffered playback of remote mono 48 kHz PCM16 audio to the chosen output device: each remote
+/// track has its own buffer, and the tracks are mixed.
 /// </summary>
 public sealed class AudioPlayback : IDisposable
 {
-    private readonly BufferedWaveProvider _buffer;
+    private readonly MixingSampleProvider _mix = new(WaveFormat.CreateIeeeFloatWaveFormat(AudioCapture.SampleRate, 1)) { ReadFully = true };
+    private readonly Dictionary<string, BufferedWaveProvider> _tracks = new();
     private readonly IWavePlayer _output;
-    private readonly bool _available;
 
     public AudioPlayback(string? deviceId = null)
     {
-        _buffer = new BufferedWaveProvider(new WaveFormat(AudioCapture.SampleRate, 16, 1))
-        {
-            BufferDuration = TimeSpan.FromSeconds(2),
-            DiscardOnBufferOverflow = true,
-        };
 
         try
         {
@@ -39,16 +36,15 @@ public sealed class AudioPlayback : IDisposable
                 ? new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: false, latency: 150)
                 : new WaveOutEvent { DesiredLatency = 150 };
 
-            _output.Init(_buffer);
+            _output.Init(_mix, convertTo16Bit: true);
             _output.Play();
-            _available = true;
         }
         catch
         {
-            // If output setup fails, playback is marked unavailable and Add silently drops audio.
-            // A player whose Init failed is let go too, so setting Volume does nothing.
+            // If output setup fails, nothing plays the mix and each track's buffer drops what
+            // overflows it. A player whose Init failed is let go too, so setting Volume does
+            // nothing.
             _output = null!;
-            _available = false;
         }
     }
 
@@ -70,13 +66,29 @@ public sealed class AudioPlayback : IDisposable
         }
     }
 
-    public void Add(ReadOnlySpan<short> samples)
+    /// <summary>The mix of every remote track, as the output device reads it.</summary>
+    internal ISampleProvider Mix => _mix;
+
+    public void Add(string track, ReadOnlySpan<short> samples)
     {
-        if (!_available) return;
+        BufferedWaveProvider? buffer;
+        lock (_tracks)
+        {
+            if (!_tracks.TryGetValue(track, out buffer))
+            {
+                // A track's buffer reads silence while it is empty, so it stays in the mix.
+                _tracks[track] = buffer = new BufferedWaveProvider(new WaveFormat(AudioCapture.SampleRate, 16, 1))
+                {
+                    BufferDuration = TimeSpan.FromSeconds(2),
+                    DiscardOnBufferOverflow = true,
+                };
+                _mix.AddMixerInput(buffer);
+            }
+        }
         // Samples are reinterpreted as bytes in machine byte order, which matches the 16-bit PCM
         // buffer format.
         byte[] bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(samples).ToArray();
-        _buffer.AddSamples(bytes, 0, bytes.Length);
+        buffer.AddSamples(bytes, 0, bytes.Length);
     }
 
     public void Dispose()

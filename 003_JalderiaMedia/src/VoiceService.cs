@@ -159,7 +159,7 @@ public sealed class VoiceService : IAsyncDisposable
                     // loops end when their stream is disposed, and the empty catch swallows that.
                     await foreach (var ev in stream.WithCancellation(_streamCts.Token))
                     {
-                        _playback?.Add(ev.Frame.Data);
+                        _playback?.Add(track.Sid, ev.Frame.Data);
                     }
                 }
                 catch { }

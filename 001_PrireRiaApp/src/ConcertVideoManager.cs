@@ -45,7 +45,9 @@ public static class ConcertVideoManager
                 {
                     if (watch.Stopping) return;
                     e.Cancel = !closable;
-                    if (closable) _ = StopWatchingRoomAsync(room);
+                    // Stopping is set first: the window is already closing, so leaving the room
+                    // does not close it again.
+                    if (closable) { watch.Stopping = true; _ = StopWatchingRoomAsync(room); }
                 };
                 watch.Window.Show();
                 Show(watch, NextTrack(watch));
@@ -61,8 +63,9 @@ public static class ConcertVideoManager
         try
         {
             if (!Watches.Remove(room, out var watch)) return;
+            var closing = watch.Stopping;
             watch.Stopping = true;
-            Ui(() => { Show(watch, null); watch.Window?.Close(); });
+            Ui(() => { Show(watch, null); if (!closing) watch.Window?.Close(); });
             await watch.Room.DisconnectAsync();
             Log.Log("Concert", $"left '{room}'");
         }

@@ -84,7 +84,7 @@ public sealed class ChromiumWindowManager
     private async Task CreateAsync()
     {
         _web = new WebView2();
-        _window = new Window { Title = "PrireRia", Content = _web, Topmost = true, ShowInTaskbar = true, WindowStartupLocation = WindowStartupLocation.Manual };
+        _window = new Window { Title = "PrireRia", Content = _web, Topmost = true, ShowInTaskbar = true, ShowActivated = false, WindowStartupLocation = WindowStartupLocation.Manual };
         // Closing only hides the panel, and a panel the schedule made unclosable stays.
         _window.Closing += (_, e) =>
         {
@@ -92,8 +92,16 @@ public sealed class ChromiumWindowManager
             if (_panel.Closable) _window.Hide();
         };
         Place(_window);
+        // WPF's WebView2 starts only once its window is on screen, so the panel is shown first,
+        // without taking the focus (OpenOrFocusAsync activates it).
+        _window.Show();
         await _web.EnsureCoreWebView2Async(await GetEnvironmentAsync());
-        if (_url != null) _web.CoreWebView2.Navigate(_url);
+        if (_url == null) return;
+        // The first page is waited for, so a voice message posted next reaches it.
+        var loaded = new TaskCompletionSource();
+        _web.CoreWebView2.NavigationCompleted += (_, _) => loaded.TrySetResult();
+        _web.CoreWebView2.Navigate(_url);
+        await loaded.Task;
     }
 
     private void Place(Window w)

@@ -16,7 +16,6 @@ public sealed class AudioPlayback : IDisposable
 
     public AudioPlayback(string? deviceId = null)
     {
-
         try
         {
             MMDevice? device = null;

@@ -83,8 +83,8 @@ public static class ChatServer
         }));
         app.MapPut("/api/v1/users/me/status", (HttpContext ctx, JsonElement b) => Authed(ctx, me =>
         {
-            if (S(b, "status") is not ("online" or "away" or "busy" or "hidden") ) return Err(400, "unknown status");
-            me.Status = S(b, "status")!;
+            if (S(b, "status") is not { } status || !ChatStore.IsStatus(status)) return Err(400, "unknown status");
+            me.Status = status;
             store.Presence(me);
             return Results.NoContent();
         }));

@@ -103,6 +103,8 @@ public sealed class ChatStore
 
     // ---------- views, in the server's snake_case ----------
 
+    /// <summary>The statuses a user can pick, as the app sends them.</summary>
+    public static bool IsStatus(string status) => status is "online" or "away" or "busy" or "hidden";
     public static string ShownStatus(UserRec u) => u.Sockets == 0 || u.Status == "hidden" ? "offline" : u.Status;
 
     public object UserView(string id)

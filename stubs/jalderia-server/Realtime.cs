@@ -108,8 +108,8 @@ public static class Realtime
             }
             case "presence.update":
             {
-                if (S(d, "status") is not ("online" or "away" or "busy" or "hidden") ) return "unknown status";
-                user.Status = S(d, "status")!;
+                if (S(d, "status") is not { } status || !ChatStore.IsStatus(status)) return "unknown status";
+                user.Status = status;
                 store.Presence(user);
                 return "";
             }

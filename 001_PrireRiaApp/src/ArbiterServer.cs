@@ -125,7 +125,12 @@ public static class ArbiterServer
 
             try
             {
-                if (ctx.Request.HttpMethod == "POST" && ctx.Request.Url?.AbsolutePath == "/voice")
+                // A browser marks every cross-site request with Origin; the game engine sends none.
+                if (ctx.Request.Headers["Origin"] != null)
+                {
+                    await WriteJsonAsync(ctx, 403, "{\"error\":\"cross-site requests are refused\"}");
+                }
+                else if (ctx.Request.HttpMethod == "POST" && ctx.Request.Url?.AbsolutePath == "/voice")
                 {
                     await HandleVoiceCommand(ctx);
                 }
@@ -486,7 +491,7 @@ public static class ArbiterServer
     }
 
     // TOKEN wallet facade, write side: adjusts a balance through GameRewards. Caller never sees
-    // the session or API key; the sign and size of the amount are not checked here.
+    // the session or API key; the sign and size of the amount are left to GameRewards.
     private static async Task HandleAdjustBalanceCommand(HttpListenerContext ctx)
     {
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
@@ -573,22 +578,19 @@ public static class ArbiterServer
                 doc.RootElement.GetProperty("token").GetString()!);
     }
 
-    // Minimal string-field extractor for small JSON bodies
+    // A top-level string field of a small JSON body, or null
     private static string? ExtractJsonStringField(string json, string fieldName)
     {
-        string pattern = "\"" + fieldName + "\"";
-        int fieldIndex = json.IndexOf(pattern, StringComparison.Ordinal);
-        if (fieldIndex < 0) return null;
-
-        int colonIndex = json.IndexOf(':', fieldIndex + pattern.Length);
-        if (colonIndex < 0) return null;
-
-        int valueStart = json.IndexOf('"', colonIndex + 1);
-        if (valueStart < 0) return null;
-
-        int valueEnd = json.IndexOf('"', valueStart + 1);
-        if (valueEnd < 0) return null;
-
-        return json.Substring(valueStart + 1, valueEnd - valueStart - 1);
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty(fieldName, out var value)
+                && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 }

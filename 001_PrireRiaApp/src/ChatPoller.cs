@@ -33,11 +33,13 @@ public sealed class ChatPoller
     private readonly TrayIconManager _tray;
     private readonly string _email;
     /// <summary>
-    /// Timer callbacks run on thread-pool threads, and a poll slower than PollSeconds can overlap
-    /// the next tick. That is why the state here is volatile or held in concurrent collections.
+    /// Timer callbacks run on thread-pool threads, so the state here is volatile or held in
+    /// concurrent collections. A tick that finds the previous poll still running is skipped
+    /// (_polling), so two polls never read the same mark.
     /// </summary>
     private volatile bool _seeded;
     private System.Threading.Timer? _timer;
+    private int _polling;
     private readonly ConcurrentDictionary<string, long> _lastSeenTs = new();
     private readonly ConcurrentDictionary<string, string> _groupNames = new(); // gid → human name
 
@@ -60,8 +62,11 @@ public sealed class ChatPoller
         Stop();
         // A due time of zero makes the seeding poll run immediately rather than after the first 15
         // s.
-        _timer = new System.Threading.Timer(_ => Poll(), null,
-            TimeSpan.Zero, TimeSpan.FromSeconds(PollSeconds));
+        _timer = new System.Threading.Timer(_ =>
+        {
+            if (Interlocked.Exchange(ref _polling, 1) != 0) return;
+            try { Poll(); } finally { Volatile.Write(ref _polling, 0); }
+        }, null, TimeSpan.Zero, TimeSpan.FromSeconds(PollSeconds));
     }
 
     public void Stop()
@@ -90,7 +95,8 @@ public sealed class ChatPoller
                 if (string.IsNullOrEmpty(gid)) continue;
                 var path = $"chats/{gid}/{today}.jsonl";
                 var content = ReadFile(path);
-                if (content is null) continue;
+                // A group with no file yet at the first poll has seen nothing: its first lines are new.
+                if (content is null) { if (!_seeded) _lastSeenTs.TryAdd(gid, 0); continue; }
                 CheckMessages(gid, content);
             }
 
@@ -170,7 +176,8 @@ public sealed class ChatPoller
 
     private void CheckMessages(string gid, string jsonlContent)
     {
-        var lastSeen = _lastSeenTs.GetOrAdd(gid, 0);
+        // A group first read after the first poll (joined mid-session) is seeded like the first poll.
+        var known = _lastSeenTs.TryGetValue(gid, out var lastSeen);
         // Starting from lastSeen keeps the stored high-water mark from moving backwards when the
         // file holds only older lines.
         long maxTs = lastSeen;
@@ -202,7 +209,7 @@ public sealed class ChatPoller
 
             if (string.Equals(_email, from, StringComparison.OrdinalIgnoreCase)) continue; // own message
             if (ts <= lastSeen) continue; // already notified in a previous poll
-            if (!_seeded) continue; // first poll just seeds maxTs
+            if (!_seeded || !known) continue; // a group's first read just seeds maxTs
 
             var groupName = ResolveGroupName(gid);
             var snippet = BuildSnippet(msg);

@@ -37,6 +37,7 @@ public static class CodeManager
                 var branch   = BranchName(email);
                 Directory.CreateDirectory(AppConfig.CodeDir);
                 Log.Log("fetch", $"start email={email} branch={branch}");
+                var failed = new List<string>();
 
                 foreach (var (url, name) in AppConfig.GitLabRepos)
                 {
@@ -59,15 +60,20 @@ public static class CodeManager
                                 {
                                     CredentialsProvider = MakeCreds(username, password),
                                 },
+                                // A conflicting pull leaves the working copy as it was.
+                                MergeOptions = new MergeOptions { FailOnConflict = true },
                             };
                             var result = Commands.Pull(repo, sig, opts);
                             Log.Log("fetch", $"{name}: pull status={result.Status}");
+                            if (result.Status == MergeStatus.Conflicts) failed.Add(name);
                         }
                         catch (Exception pullEx)
                         {
-                            // A branch created locally with no upstream makes Pull throw. The
-                            // error is logged, and the other repos continue.
+                            // A branch created locally with no upstream makes Pull throw; that is
+                            // only logged. Any other error fails this repo, and the other repos
+                            // continue.
                             Log.Log("fetch", $"{name}: pull error (branch may not exist on remote yet): {pullEx.Message}");
+                            if (repo.Head.IsTracking) failed.Add(name);
                         }
                     }
                     else
@@ -87,7 +93,7 @@ public static class CodeManager
                     }
                 }
                 Log.Log("fetch", "done");
-                cb(true, "Code updated");
+                cb(failed.Count == 0, failed.Count == 0 ? "Code updated" : "Could not update " + string.Join(", ", failed));
             }
             catch (Exception ex)
             {
@@ -130,6 +136,7 @@ public static class CodeManager
                 var username = GitLabManager.EmailToUsername(email);
                 var branch   = BranchName(email);
                 Log.Log("merge", $"start email={email} branch={branch}");
+                var conflicted = new List<string>();
                 foreach (var (url, name) in AppConfig.GitLabRepos)
                 {
                     var dest = Path.Combine(AppConfig.CodeDir, name);
@@ -153,14 +160,15 @@ public static class CodeManager
                     }
 
                     var sig = new Signature(email, email, DateTimeOffset.Now);
-                    // A conflicted merge is only logged here. The callback still reports success
-                    // once all repos are processed.
+                    // A conflicted merge leaves the working copy as it was and is reported once
+                    // all repos are processed.
                     var result = repo.Merge(repo.Branches[mainRef], sig,
-                        new MergeOptions { CommitOnSuccess = true });
+                        new MergeOptions { CommitOnSuccess = true, FailOnConflict = true });
                     Log.Log("merge", $"{name}: {result.Status}");
+                    if (result.Status == MergeStatus.Conflicts) conflicted.Add(name);
                 }
                 Log.Log("merge", "done");
-                cb(true, "Merged from main");
+                cb(conflicted.Count == 0, conflicted.Count == 0 ? "Merged from main" : "Merge conflicts in " + string.Join(", ", conflicted));
             }
             catch (Exception ex)
             {

@@ -253,10 +253,11 @@ public static class ScreenTimeShutter
 
         // Our own overlay windows become the OS foreground while the shutter is
         // visible. Match by window HANDLE so they are never mistaken for a
-        // non-allowed foreground app.
+        // non-allowed foreground app. While they are still being created, the first of them
+        // can be the foreground before its handle is known.
         lock (_overlayLock)
         {
-            if (_overlayHandles.Contains(fg)) { return; } // our own overlay stays shown
+            if (_creatingOverlays || _overlayHandles.Contains(fg)) { return; } // our own overlay stays shown
         }
 
         if (IsForegroundAllowed(fg))
@@ -683,14 +684,18 @@ public static class ScreenTimeShutter
 
     /// <summary>
     /// UI-thread-only close of the full-screen overlay set. Must run on the WPF
-    /// Dispatcher (called via Dispatcher.Invoke). Also clears the captured handles
-    /// so no stale handle can match a future GateTick skip-check.
+    /// Dispatcher (called via Dispatcher.Invoke). Holds _overlayLock, as the creation
+    /// path does, and also clears the captured handles so no stale handle can match a
+    /// future GateTick skip-check.
     /// </summary>
     private static void CloseOverlaysUnlocked()
     {
-        foreach (var win in _overlays)
-            win.ForceClose();
-        _overlays.Clear();
-        lock (_overlayLock) { _overlayHandles.Clear(); }
+        lock (_overlayLock)
+        {
+            foreach (var win in _overlays)
+                win.ForceClose();
+            _overlays.Clear();
+            _overlayHandles.Clear();
+        }
     }
 }

@@ -34,6 +34,7 @@ public sealed class SelfUpdater
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
     private readonly TrayIconManager _tray;
     private System.Threading.Timer? _timer;
+    private int _checking; // 1 while a Check runs
 
     public SelfUpdater(TrayIconManager tray) { _tray = tray; }
 
@@ -42,8 +43,13 @@ public sealed class SelfUpdater
         // Disposing any existing timer first means calling Start again never leaves two timers
         // polling.
         Stop();
-        _timer = new System.Threading.Timer(_ => Check(), null,
-                                             TimeSpan.Zero, TimeSpan.FromSeconds(30));
+        // A tick that finds the previous Check still running is skipped, so two never share the
+        // zip, the staging directory or the state file.
+        _timer = new System.Threading.Timer(_ =>
+        {
+            if (Interlocked.Exchange(ref _checking, 1) != 0) return;
+            try { Check(); } finally { Volatile.Write(ref _checking, 0); }
+        }, null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
     }
 
     public void Stop() { _timer?.Dispose(); _timer = null; }

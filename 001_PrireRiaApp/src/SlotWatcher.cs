@@ -248,6 +248,8 @@ public sealed class SlotWatcher
             if (active.HasValue)
             {
                 var entry     = active.Value;
+                // An entry that is not the applied one yet starts at its boundary, as Check starts it.
+                if (ScheduleJson.Str(entry, "entryId") is { } newId && newId != _activeEntryId) { Check(); return; }
                 var courseUrl = ScheduleJson.StrOr(ScheduleJson.Str(entry, "courseUrl"), AppConfig.ContentBaseUrl);
                 var panel     = ScheduleJson.Get(entry, "panel");
                 var position  = ScheduleJson.StrOr(ScheduleJson.Str(panel, "position"), "top-right");
@@ -275,6 +277,8 @@ public sealed class SlotWatcher
                 Log.Log("SlotWatcher", "No active slot after direct control — hiding panel");
                 _chromium.ResetPanel();
                 _chromium.HideWindow();
+                // The entry that ended is exited as Check exits it: attendance, concert room.
+                if (_activeEntryId is not null) ExitActiveEntry();
                 _activeEntryId = null;
             }
         }

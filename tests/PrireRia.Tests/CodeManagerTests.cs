@@ -39,14 +39,18 @@ public class CodeManagerTests
         // The teacher adds to main; merging brings it onto the pupil's branch.
         var teacher = Path.Combine(TestSetup.Root, "teacher-alpha");
         Repository.Clone(Path.Combine(TestSetup.Remotes, "alpha.git"), teacher);
-        using (var t = new Repository(teacher))
+        void Push(string branch, string file, string text)
         {
-            File.WriteAllText(Path.Combine(teacher, "task2.md"), "next");
+            using var t = new Repository(teacher);
+            Commands.Fetch(t, "origin", Array.Empty<string>(), null, null);
+            Commands.Checkout(t, t.Branches[branch] ?? t.CreateBranch(branch, t.Branches["origin/" + branch].Tip));
+            File.WriteAllText(Path.Combine(teacher, file), text);
             Commands.Stage(t, "*");
             var sig = new Signature("teacher", "teacher@school.example", DateTimeOffset.Now);
-            t.Commit("task 2", sig, sig);
-            t.Network.Push(t.Network.Remotes["origin"], "refs/heads/main:refs/heads/main");
+            t.Commit(file, sig, sig);
+            t.Network.Push(t.Network.Remotes["origin"], $"refs/heads/{branch}:refs/heads/{branch}");
         }
+        Push("main", "task2.md", "next");
         (ok, message) = await Run(cb => CodeManager.MergeFromMain(TestSetup.Pupil, TestSetup.Password, cb));
         Assert.True(ok, message);
         Assert.True(File.Exists(Path.Combine(alpha, "task2.md")));
@@ -57,9 +61,36 @@ public class CodeManagerTests
         Assert.True(ok, message);
         Assert.True(File.Exists(Path.Combine(alpha, "answer.txt")));
 
+        // Main and the pupil's branch both change README.md: the merge is refused and the work
+        // stays as it was.
+        Push("main", "README.md", "teacher's");
+        File.WriteAllText(Path.Combine(alpha, "README.md"), "pupil's");
+        await Run(cb => CodeManager.SubmitChanges(TestSetup.Pupil, TestSetup.Password, cb));
+        (ok, message) = await Run(cb => CodeManager.MergeFromMain(TestSetup.Pupil, TestSetup.Password, cb));
+        Assert.Equal((false, "Merge conflicts in alpha"), (ok, message));
+        using (var repo = new Repository(alpha)) Assert.Equal(CurrentOperation.None, repo.Info.CurrentOperation);
+        Assert.Equal("pupil's", File.ReadAllText(Path.Combine(alpha, "README.md")));
+
         (ok, _) = await Run(CodeManager.ClearCode);
         Assert.True(ok);
         Assert.False(Directory.Exists(AppConfig.CodeDir));
+
+        // A fresh clone tracks the pushed branch; a pull that conflicts with a local commit fails.
+        await Run(cb => CodeManager.FetchOrUpdate(TestSetup.Pupil, TestSetup.Password, cb));
+        Push(Branch, "answer.txt", "43");
+        File.WriteAllText(Path.Combine(alpha, "answer.txt"), "44");
+        using (var repo = new Repository(alpha))
+        {
+            Commands.Stage(repo, "*");
+            var sig = new Signature("pupil", TestSetup.Pupil, DateTimeOffset.Now);
+            repo.Commit("local", sig, sig);
+        }
+        (ok, message) = await Run(cb => CodeManager.FetchOrUpdate(TestSetup.Pupil, TestSetup.Password, cb));
+        Assert.Equal((false, "Could not update alpha"), (ok, message));
+        Assert.Equal("44", File.ReadAllText(Path.Combine(alpha, "answer.txt")));
+
+        (ok, _) = await Run(CodeManager.ClearCode);
+        Assert.True(ok);
         (ok, message) = await Run(CodeManager.OpenDirectory);
         Assert.Equal((false, "No code yet — fetch first"), (ok, message));
     }

@@ -14,9 +14,10 @@ public class LocalApiTests
 
     static LocalApiTests() => ArbiterServer.Start(null!, null!);
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> CallAsync(string method, string path, string? body = null)
+    private static async Task<(HttpStatusCode Status, JsonElement Body)> CallAsync(string method, string path, string? body = null, string? origin = null)
     {
         using var req = new HttpRequestMessage(new HttpMethod(method), path);
+        if (origin != null) req.Headers.Add("Origin", origin);
         if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         using var res = await Http.SendAsync(req);
         var text = await res.Content.ReadAsStringAsync();
@@ -91,6 +92,11 @@ public class LocalApiTests
 
         (status, _) = await CallAsync("POST", "/adjustBalance", "{\"currency\":\"DBL\"}");
         Assert.Equal(HttpStatusCode.BadRequest, status);
+
+        // A web page's request carries its Origin and is refused.
+        (status, _) = await CallAsync("POST", "/adjustBalance", "{\"currency\":\"DBL\",\"delta\":5}", "http://game.example");
+        Assert.Equal(HttpStatusCode.Forbidden, status);
+        Assert.Equal(before + 5, TestSetup.Backend.Pupils[TestSetup.Pupil].Balances["DBL"]);
     }
 
     [Fact]
@@ -111,6 +117,8 @@ public class LocalApiTests
 
     [Theory]
     [InlineData("/artifact", "{\"action\":\"discovered\",\"artifactId\":\"a1\"}", "{\"action\":\"discovered\"}")]
+    // A value that names another field is no field.
+    [InlineData("/artifact", "{\"note\":\"artifactId\",\"action\":\"discovered\",\"artifactId\":\"a\\\"1\"}", "{\"note\":\"artifactId\",\"action\":\"discovered\"}")]
     [InlineData("/teacherAgent", "{\"action\":\"start\",\"room\":\"lab\",\"identity\":\"t1\"}", "{\"action\":\"pause\",\"room\":\"lab\"}")]
     public async Task EngineEvents_AreAcceptedOrRefused(string path, string good, string bad)
     {

@@ -70,48 +70,55 @@ public sealed class AppAudioCapture : IDisposable
         using var process = new Process { StartInfo = psi };
         if (!process.Start())
             throw new InvalidOperationException("failed to start ApplicationLoopback");
-
-        var headerParsed = false;
-        var pending = new List<byte>(8192);
-        var chunk = new byte[8192];
-        var stdout = process.StandardOutput.BaseStream;
-
-        while (!ct.IsCancellationRequested)
+        try
         {
-            var n = await stdout.ReadAsync(chunk, ct);
-            // Zero bytes means the helper closed stdout, which ends this run and lets LoopAsync
-            // restart it.
-            if (n == 0) break;
+            var headerParsed = false;
+            var pending = new List<byte>(8192);
+            var chunk = new byte[8192];
+            var stdout = process.StandardOutput.BaseStream;
 
-            if (!headerParsed)
+            while (!ct.IsCancellationRequested)
             {
-                // Bytes accumulate until the whole header, up to the start of the data chunk, has
-                // arrived, since it can span several reads.
-                pending.AddRange(chunk.AsSpan(0, n).ToArray());
-                if (TryParseHeader(pending.ToArray(), out var format, out var dataOffset))
+                var n = await stdout.ReadAsync(chunk, ct);
+                // Zero bytes means the helper closed stdout, which ends this run and lets LoopAsync
+                // restart it.
+                if (n == 0) break;
+
+                if (!headerParsed)
                 {
-                    headerParsed = true;
-                    SetupPipeline(format);
-                    if (dataOffset < pending.Count)
-                        AddPcm(pending.GetRange(dataOffset, pending.Count - dataOffset).ToArray());
-                    pending.Clear();
+                    // Bytes accumulate until the whole header, up to the start of the data chunk, has
+                    // arrived, since it can span several reads.
+                    pending.AddRange(chunk.AsSpan(0, n).ToArray());
+                    if (TryParseHeader(pending.ToArray(), out var format, out var dataOffset))
+                    {
+                        headerParsed = true;
+                        SetupPipeline(format);
+                        if (dataOffset < pending.Count)
+                            AddPcm(pending.GetRange(dataOffset, pending.Count - dataOffset).ToArray());
+                        pending.Clear();
+                    }
+                    else if (pending.Count > 65536)
+                    {
+                        // Fallback: assume 48k stereo s16
+                        headerParsed = true;
+                        SetupPipeline(new WavFormat(48000, 2, 16, false));
+                        AddPcm(pending.ToArray());
+                        pending.Clear();
+                    }
                 }
-                else if (pending.Count > 65536)
+                else
                 {
-                    // Fallback: assume 48k stereo s16
-                    headerParsed = true;
-                    SetupPipeline(new WavFormat(48000, 2, 16, false));
-                    AddPcm(pending.ToArray());
-                    pending.Clear();
+                    AddPcm(chunk, n);
                 }
             }
-            else
-            {
-                AddPcm(chunk, n);
-            }
+
+            try { process.WaitForExit(1000); } catch { }
         }
-
-        try { process.WaitForExit(1000); } catch { }
+        finally
+        {
+            // Cancelled, failed or ended, the helper never outlives its run.
+            try { if (!process.HasExited) process.Kill(); } catch { }
+        }
     }
 
     private void SetupPipeline(WavFormat format)
@@ -128,6 +135,8 @@ public sealed class AppAudioCapture : IDisposable
             {
                 BufferDuration = TimeSpan.FromSeconds(2),
                 DiscardOnBufferOverflow = true,
+                // A read returns only what the helper has sent, never padding silence.
+                ReadFully = false,
             };
             NAudio.Wave.ISampleProvider provider = _buffer.ToSampleProvider();
             if (format.Channels == 2)
@@ -160,11 +169,16 @@ public sealed class AppAudioCapture : IDisposable
 
     private async Task ConsumeAsync()
     {
+        var clock = Stopwatch.StartNew();
+        var due = TimeSpan.Zero;
         while (!_cts.IsCancellationRequested && !_disposed)
         {
             NAudio.Wave.ISampleProvider? p;
-            lock (_gate) p = _samples;
-            if (p == null) { await Task.Delay(5); continue; }
+            bool ready;
+            // A frame is read once the helper has sent 10 ms of audio; until then, nothing is due
+            // earlier than now.
+            lock (_gate) { p = _samples; ready = _buffer?.BufferedDuration >= TimeSpan.FromMilliseconds(10); }
+            if (p == null || !ready) { await Task.Delay(5); if (due < clock.Elapsed) due = clock.Elapsed; continue; }
             int read;
             try { read = p.Read(_floatFrame, 0, FrameSamples); }
             catch { await Task.Delay(5); continue; }
@@ -179,6 +193,11 @@ public sealed class AppAudioCapture : IDisposable
                 // overshoot; 1.0 maps to 32767 and -1.0 to -32767.
                 _pcmFrame[i] = (short)(vf * 32767);
             }
+            // The helper streams in bursts; the frames of a burst go out 10 ms apart, the rate
+            // they were captured at.
+            var wait = due - clock.Elapsed;
+            if (wait > TimeSpan.Zero) await Task.Delay(wait);
+            due += TimeSpan.FromMilliseconds(10);
             // The shared buffer is cloned so subscribers can keep the array while the next frame
             // overwrites it.
             Frame?.Invoke((short[])_pcmFrame.Clone());
@@ -206,8 +225,9 @@ public sealed class AppAudioCapture : IDisposable
             var id = Encoding.ASCII.GetString(data, offset, 4);
             var size = BitConverter.ToInt32(data, offset + 4);
             // A chunk that runs past the bytes read so far fails the parse, so the caller waits
-            // for more data.
-            if (size < 0 || offset + 8 + size > data.Length) return false;
+            // for more data. The data chunk is the exception: a live stream declares a size it
+            // never ends, and its samples follow its header.
+            if (id != "data" && (size < 0 || offset + 8 + size > data.Length)) return false;
 
             if (id == "fmt ")
             {

@@ -82,7 +82,14 @@ public sealed class VoiceService : IAsyncDisposable
             StateChanged?.Invoke();
         };
         room.TrackUnsubscribed += (_, e) => { if (e.Track is RemoteVideoTrack) VideoTrackUnsubscribed?.Invoke(e.Participant?.Identity ?? "participant", NormalizeVideoName(e.Publication)); StateChanged?.Invoke(); };
-        await room.ConnectAsync(join.SelvatoUrl, join.Token, new SelvaTo.Rtc.RoomOptions { AutoSubscribe = true });
+        try { await room.ConnectAsync(join.SelvatoUrl, join.Token, new SelvaTo.Rtc.RoomOptions { AutoSubscribe = true }); }
+        catch
+        {
+            // The server already counts this user in the channel, so it is told the join failed.
+            ActiveChannelId = channelId;
+            await LeaveAsync();
+            throw;
+        }
         Log?.Invoke($"voice connected room={join.RoomName}");
         // The room is stored only after ConnectAsync succeeds, so IsConnected stays false if the
         // connect throws.
@@ -179,7 +186,10 @@ public sealed class VoiceService : IAsyncDisposable
         if (_systemSource != null) return true;
         _systemSource = new AudioSource(48000, 1, queueSizeMs: 1000);
         var track = LocalAudioTrack.Create("screen-audio", _systemSource);
-        var pub = await _room.LocalParticipant.PublishTrackAsync(track);
+        LocalTrackPublication pub;
+        // A failed publish leaves no source behind, so the next call publishes again.
+        try { pub = await _room.LocalParticipant.PublishTrackAsync(track); }
+        catch { _systemSource = null; throw; }
         _audioPublicationSid = pub.Sid;
         // Loopback records the chosen output device, so screen-share audio is what this user
         // hears.
@@ -224,7 +234,10 @@ public sealed class VoiceService : IAsyncDisposable
                 MaxFramerate = (uint)fps,
             },
         };
-        var pub = await _room.LocalParticipant.PublishTrackAsync(track, options);
+        LocalTrackPublication pub;
+        // A failed publish releases the camera it started.
+        try { pub = await _room.LocalParticipant.PublishTrackAsync(track, options); }
+        catch { camera.Dispose(); _cameraSource = null; throw; }
         _cameraPublicationSid = pub.Sid;
         // The handler captures this local rather than the field, because StopCameraAsync sets the
         // field to null while frames may still arrive.

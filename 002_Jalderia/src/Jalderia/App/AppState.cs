@@ -194,10 +194,14 @@ public sealed class AppState
     {
         _dmPollTimer?.Dispose();
         // The first poll runs 30 seconds after start, then every 30 seconds. The callback runs on
-        // a thread-pool thread, not the UI thread. Disposing any previous timer first keeps at
-        // most one poller alive across repeated logins.
-        _dmPollTimer = new System.Threading.Timer(async _ => await PollDmsAsync(), null,
-            TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+        // a thread-pool thread, so the poll is handed to Dispatch, as realtime events are, and the
+        // conversation list is only changed on the UI thread. Disposing any previous timer first
+        // keeps at most one poller alive across repeated logins.
+        _dmPollTimer = new System.Threading.Timer(_ =>
+        {
+            if (Dispatch is null) _ = PollDmsAsync();
+            else Dispatch(() => _ = PollDmsAsync());
+        }, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
     }
 
     /// <summary>Every 30s: if a new DM thread appeared in the list while we're
@@ -282,6 +286,7 @@ public sealed class AppState
         try
         {
             var msgs = await Api.GetAsync<List<Message>>($"/api/v1/channels/{channel.Id}/messages");
+            if (CurrentChannel?.Id != channel.Id) return; // user moved on while loading
             // History is added oldest first, whatever order the server returns it in.
             foreach (var m in msgs.OrderBy(m => m.CreatedAt)) Messages.Add(MessageVm.From(m));
             MessagesChanged?.Invoke();
@@ -411,6 +416,7 @@ public sealed class AppState
         try
         {
             var msgs = await Api.GetAsync<List<DMMessage>>($"/api/v1/dm/{conv.Id}/messages");
+            if (ActiveConversationId != conv.Id) return; // user moved on while loading
             foreach (var m in msgs) DmMessages.Add(MessageVm.FromDm(m));
         }
         catch (Exception e) { AppLog.Write($"dm history failed: {e.Message}"); }
@@ -421,9 +427,8 @@ public sealed class AppState
         var convId = ActiveConversationId;
         if (convId == null) return;
         if (string.IsNullOrWhiteSpace(text) && attachment is null) return;
-        // When no rich HTML is given, the raw text is sent as content_html unchanged. This differs
-        // from channel sends, which convert text through ToHtml.
-        var finalHtml = string.IsNullOrWhiteSpace(html) ? text : html;
+        // When no rich HTML is given, the text is converted through ToHtml, as channel sends do.
+        var finalHtml = string.IsNullOrWhiteSpace(html) ? (string.IsNullOrWhiteSpace(text) ? text : MessageVm.ToHtml(text)) : html;
         object payload = attachment is not null
             ? new { content_html = finalHtml, attachment_url = attachment.Url, attachment_filename = attachment.Filename, attachment_content_type = attachment.ContentType }
             : new { content_html = finalHtml };
@@ -454,6 +459,7 @@ public sealed class AppState
         try
         {
             var list = await Api.GetAsync<List<Message>>($"/api/v1/messages/{parent.Id}/thread");
+            if (ActiveThreadParentId != parent.Id) return; // another thread was opened or it was closed
             foreach (var m in list) ThreadMessages.Add(MessageVm.From(m));
         }
         catch (Exception e) { AppLog.Write($"thread load failed: {e.Message}"); }

@@ -19,6 +19,7 @@ public sealed class ScreenCapture : IDisposable
     private readonly GraphicsCaptureSession _session;
     private bool _disposed;
     private DateTime _lastFrame = DateTime.MinValue;
+    private Windows.Graphics.SizeInt32 _poolSize;
 
     public int Width { get; }
     public int Height { get; }
@@ -44,6 +45,7 @@ public sealed class ScreenCapture : IDisposable
             DirectXPixelFormat.B8G8R8A8UIntNormalized,
             2,
             item.Size);
+        _poolSize = item.Size;
         // The session is created and the handler attached before StartCapture so no early frame
         // arrives unobserved.
         _session = _pool.CreateCaptureSession(item);
@@ -72,10 +74,17 @@ public sealed class ScreenCapture : IDisposable
 
         try
         {
+            // A resized window: the pool is made again at its new size, so the frames after this
+            // one carry the whole window.
+            if (frame.ContentSize.Width != _poolSize.Width || frame.ContentSize.Height != _poolSize.Height)
+            {
+                _poolSize = frame.ContentSize;
+                sender.Recreate(_device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, _poolSize);
+            }
             using var bitmap = CanvasBitmap.CreateFromDirect3D11Surface(_device, frame.Surface);
             byte[] bytes = bitmap.GetPixelBytes();
-            // Size is read from the bitmap, not Width/Height, because a resized window yields
-            // frames that differ from the size fixed at construction.
+            // Size is read from the bitmap, not Width/Height, because after a resize the frames
+            // differ from the size fixed at construction.
             int w = (int)bitmap.SizeInPixels.Width;
             int h = (int)bitmap.SizeInPixels.Height;
 
@@ -293,8 +302,10 @@ public static class ScreenSources
                     ? CallCreateForWindow(factory, target.Handle, ref itemIid, out nint itemPointer)
                     : CallCreateForMonitor(factory, target.Handle, ref itemIid, out itemPointer);
                 Marshal.ThrowExceptionForHR(hr);
-                // FromAbi wraps the returned pointer as the projected object.
-                return MarshalInspectable<GraphicsCaptureItem>.FromAbi(itemPointer);
+                // FromAbi wraps the returned pointer as the projected object with a reference of
+                // its own, so the one the factory handed out is released.
+                try { return MarshalInspectable<GraphicsCaptureItem>.FromAbi(itemPointer); }
+                finally { Marshal.Release(itemPointer); }
             }
             finally
             {

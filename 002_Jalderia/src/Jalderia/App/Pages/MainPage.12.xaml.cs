@@ -74,8 +74,8 @@ public sealed partial class MainPage
         }
 
         var groups = await state.GetGroupsAsync(server.Id).ConfigureAwait(true);
-        // Access rows are split by PrincipalType; rows with any type other than "group" or "user"
-        // fall into neither set and are dropped when the dialog saves.
+        // Access rows are split by PrincipalType; rows the dialog shows no checkbox for are saved
+        // back as they were.
         var access = await state.GetChannelAccessAsync(server.Id, channel.Id).ConfigureAwait(true);
 
         var allowed = access.Where(p => p.PrincipalType == "group").Select(p => p.PrincipalId).ToHashSet();
@@ -146,6 +146,10 @@ public sealed partial class MainPage
                 .Select(kv => new Jalderia.Core.AccessPrincipal { PrincipalType = "group", PrincipalId = kv.Key }));
             principals.AddRange(userChecks.Where(kv => kv.Value.IsChecked == true)
                 .Select(kv => new Jalderia.Core.AccessPrincipal { PrincipalType = "user", PrincipalId = kv.Key }));
+            // A user missing from the member list (or details not loaded), a group not listed, or
+            // another type has no checkbox: its access stays.
+            var shown = groupChecks.Keys.Select(id => ("group", id)).Concat(userChecks.Keys.Select(id => ("user", id))).ToHashSet();
+            principals.AddRange(access.Where(p => !shown.Contains((p.PrincipalType, p.PrincipalId))));
             await state.SetChannelAccessAsync(server.Id, channel.Id, principals).ConfigureAwait(true);
             ChannelTopicText.Text = "Channel access updated";
         }

@@ -76,9 +76,13 @@ public sealed partial class MainPage : Page
         string? name = await Prompt.AskAsync(this, "Create a workspace", placeholder: "Workspace name");
         if (name == null) return;
         // After the workspace is created, the list is reloaded from the server rather than patched
-        // locally. API failures are swallowed here, with no status message.
+        // locally. A failure is logged and shown in the topic line.
         try { await AppState.Current.CreateServerAsync(name); await RefreshServersAsync(); }
-        catch (ApiException) { }
+        catch (Exception ex)
+        {
+            AppLog.Write($"create workspace failed: {ex}");
+            ChannelTopicText.Text = "Create workspace failed: " + ex.Message;
+        }
     }
 
     private static string Initials(string name)
@@ -86,10 +90,9 @@ public sealed partial class MainPage : Page
         var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // An empty or all-space name gives "?" so the button always shows some text.
         if (parts.Length == 0) return "?";
-        // A single word gives its first two characters, or the whole name if shorter. For example,
-        // "chat" gives "CH" and "x" gives "X". The length check is on name, not parts[0], so
-        // leading spaces can produce a blank or one-letter result.
-        if (parts.Length == 1) return name.Length < 2 ? name.ToUpperInvariant() : name[..2].ToUpperInvariant();
+        // A single word gives its first two characters, or the whole word if shorter. For example,
+        // " chat " gives "CH" and "x" gives "X".
+        if (parts.Length == 1) return parts[0].Length < 2 ? parts[0].ToUpperInvariant() : parts[0][..2].ToUpperInvariant();
         // Two or more words use the first letters of the first two words only. For example, "big
         // team room" gives "BT".
         return $"{parts[0][0]}{parts[1][0]}".ToUpperInvariant();

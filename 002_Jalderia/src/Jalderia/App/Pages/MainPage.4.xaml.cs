@@ -21,8 +21,9 @@ public sealed partial class MainPage : Page
     private void AddVideoTile(string key, Image image, string label)
     {
         var tile = MakeVideoTile(image, label);
-        // A key is unique in the list: re-adding a key drops the old entry first, so the same
-        // stream never gets two list entries.
+        // A key is unique in the list: re-adding a key drops the old entry and its tile first, so
+        // the same stream never gets two list entries or two tiles.
+        foreach (var old in _videoTiles.Where(t => t.Key == key)) _videoHost.Children.Remove(old.Tile);
         _videoTiles.RemoveAll(t => t.Key == key);
         _videoTiles.Add((tile, image, key));
         _videoHost.Children.Add(tile);
@@ -319,7 +320,11 @@ public sealed partial class MainPage : Page
     private async void Window_FilesDropped(System.Collections.Generic.IReadOnlyList<string> paths)
     {
         if (paths.Count == 0) return;
-        await UploadAttachmentAsync(await StorageFile.GetFileFromPathAsync(paths[0]));
+        StorageFile file;
+        // A folder is no file: it is reported as a failed attach.
+        try { file = await StorageFile.GetFileFromPathAsync(paths[0]); }
+        catch (Exception ex) { AppLog.Write($"attach failed: {ex}"); ChannelTopicText.Text = "Attach failed: " + ex.Message; return; }
+        await UploadAttachmentAsync(file);
     }
 
     private void Root_DragOver(object sender, DragEventArgs e)
@@ -340,7 +345,11 @@ public sealed partial class MainPage : Page
 
     private async System.Threading.Tasks.Task UploadAttachmentAsync(StorageFile file)
     {
-        using var stream = await file.OpenStreamForReadAsync();
+        Stream opened;
+        // A file that cannot be opened is reported as a failed attach.
+        try { opened = await file.OpenStreamForReadAsync(); }
+        catch (Exception ex) { AppLog.Write($"attach failed: {ex}"); ChannelTopicText.Text = "Attach failed: " + ex.Message; return; }
+        using var stream = opened;
         // An empty content type is sent as a generic binary type.
         var contentType = string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType;
         await UploadAttachmentAsync(stream, file.Name, contentType);
@@ -527,9 +536,9 @@ public sealed partial class MainPage : Page
         _voiceChatHidden = false;
         ApplyVoiceChatVisibility();
         await EnsureVoiceWebAsync();
-        // This branch runs only when setup did not finish. The connect message is sent after the
-        // page loads rather than here.
-        if (!_voiceWebReady)
+        // The voice page is loaded on the first join. The connect message is sent after the page
+        // loads (its "ready" message) rather than here.
+        if (!_voiceWebReady || VoiceWeb.CoreWebView2.Source != "https://jalderia.voice/voice.html")
         {
             VoiceWeb.CoreWebView2.Navigate("https://jalderia.voice/voice.html");
             VoiceWeb.Visibility = Visibility.Visible;

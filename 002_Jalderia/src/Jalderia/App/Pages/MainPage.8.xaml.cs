@@ -62,6 +62,8 @@ public sealed partial class MainPage
         void RenderSelectedGroup()
         {
             details.Children.Clear();
+            // A redrawn Delete button starts unarmed, whatever was clicked before the redraw.
+            confirmDelete = false;
             if (selected is null) return;
 
             var colorRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -82,15 +84,19 @@ public sealed partial class MainPage
                 };
                 swatch.Click += async (_, _) =>
                 {
-                    // The null name argument is passed for the name, so only the colour is sent.
-                    // The returned group replaces the selection so its new colour is rendered.
-                    var updated = await state.UpdateGroupAsync(serverId, selected!.Id, null, color);
-                    selected = updated;
-                    // Pass the updated id so the list re-selects the same group after the reload.
-                    // Because the id equals selected's, the SelectionChanged handler does not
-                    // refetch members.
-                    await RefreshGroupsAsync(updated.Id);
-                    RenderSelectedGroup();
+                    try
+                    {
+                        // The null name argument is passed for the name, so only the colour is sent.
+                        // The returned group replaces the selection so its new colour is rendered.
+                        var updated = await state.UpdateGroupAsync(serverId, selected!.Id, null, color);
+                        selected = updated;
+                        // Pass the updated id so the list re-selects the same group after the reload.
+                        // Because the id equals selected's, the SelectionChanged handler does not
+                        // refetch members.
+                        await RefreshGroupsAsync(updated.Id);
+                        RenderSelectedGroup();
+                    }
+                    catch (Exception ex) { AppLog.Write($"UpdateGroup failed: {ex}"); }
                 };
                 colorRow.Children.Add(swatch);
             }
@@ -108,11 +114,15 @@ public sealed partial class MainPage
                 var remove = new Button { Content = "Remove", Style = (Style)Application.Current.Resources["SubtleButtonStyle"] };
                 remove.Click += async (_, _) =>
                 {
-                    await state.RemoveGroupMemberAsync(serverId, selected!.Id, id);
-                    // Members are re-read from the server after the change instead of being edited
-                    // locally, so the list shows the stored state.
-                    memberIds = await state.GetGroupMembersAsync(serverId, selected!.Id);
-                    RenderSelectedGroup();
+                    try
+                    {
+                        await state.RemoveGroupMemberAsync(serverId, selected!.Id, id);
+                        // Members are re-read from the server after the change instead of being edited
+                        // locally, so the list shows the stored state.
+                        memberIds = await state.GetGroupMembersAsync(serverId, selected!.Id);
+                        RenderSelectedGroup();
+                    }
+                    catch (Exception ex) { AppLog.Write($"RemoveGroupMember failed: {ex}"); }
                 };
                 Grid.SetColumn(remove, 1);
                 memberRow.Children.Add(remove);
@@ -130,48 +140,60 @@ public sealed partial class MainPage
             var addMember = new Button { Content = "Add", Style = (Style)Application.Current.Resources["SecondaryButtonStyle"] };
             addMember.Click += async (_, _) =>
             {
-                // Nothing is added when no member is picked or the item carries no string id.
-                if (picker.SelectedItem is not ComboBoxItem item || item.Tag is not string userId) return;
-                await state.AddGroupMemberAsync(serverId, selected!.Id, userId);
-                memberIds = await state.GetGroupMembersAsync(serverId, selected!.Id);
-                RenderSelectedGroup();
+                try
+                {
+                    // Nothing is added when no member is picked or the item carries no string id.
+                    if (picker.SelectedItem is not ComboBoxItem item || item.Tag is not string userId) return;
+                    await state.AddGroupMemberAsync(serverId, selected!.Id, userId);
+                    memberIds = await state.GetGroupMembersAsync(serverId, selected!.Id);
+                    RenderSelectedGroup();
+                }
+                catch (Exception ex) { AppLog.Write($"AddGroupMember failed: {ex}"); }
             };
             details.Children.Add(addMember);
 
             var delete = new Button { Content = "Delete group", Style = (Style)Application.Current.Resources["SubtleButtonStyle"] };
             delete.Click += async (_, _) =>
             {
-                // The first click only arms the delete and relabels the button. The second click
-                // performs the delete.
-                if (!confirmDelete)
+                try
                 {
-                    confirmDelete = true;
-                    delete.Content = "Click again to confirm";
-                    return;
+                    // The first click only arms the delete and relabels the button. The second click
+                    // performs the delete.
+                    if (!confirmDelete)
+                    {
+                        confirmDelete = true;
+                        delete.Content = "Click again to confirm";
+                        return;
+                    }
+                    await state.DeleteGroupAsync(serverId, selected!.Id);
+                    // Clear the selection before the refresh so RenderSelectedGroup leaves the details
+                    // empty.
+                    selected = null;
+                    confirmDelete = false;
+                    await RefreshGroupsAsync(null);
+                    RenderSelectedGroup();
                 }
-                await state.DeleteGroupAsync(serverId, selected!.Id);
-                // Clear the selection before the refresh so RenderSelectedGroup leaves the details
-                // empty.
-                selected = null;
-                confirmDelete = false;
-                await RefreshGroupsAsync(null);
-                RenderSelectedGroup();
+                catch (Exception ex) { AppLog.Write($"DeleteGroup failed: {ex}"); }
             };
             details.Children.Add(delete);
         }
 
         list.SelectionChanged += async (_, _) =>
         {
-            // Reassigning ItemsSource in RefreshGroupsAsync can raise SelectionChanged again for
-            // the same group. Skipping an unchanged id avoids reloading members and resetting the
-            // delete confirmation.
-            if (list.SelectedItem is not Group group || group.Id == selected?.Id) return;
-            selected = group;
-            // Any pending "click again" state belongs to the previously selected group and must
-            // not carry over.
-            confirmDelete = false;
-            memberIds = await state.GetGroupMembersAsync(serverId, group.Id);
-            RenderSelectedGroup();
+            try
+            {
+                // Reassigning ItemsSource in RefreshGroupsAsync can raise SelectionChanged again for
+                // the same group. Skipping an unchanged id avoids reloading members and resetting the
+                // delete confirmation.
+                if (list.SelectedItem is not Group group || group.Id == selected?.Id) return;
+                selected = group;
+                // Any pending "click again" state belongs to the previously selected group and must
+                // not carry over.
+                confirmDelete = false;
+                memberIds = await state.GetGroupMembersAsync(serverId, group.Id);
+                RenderSelectedGroup();
+            }
+            catch (Exception ex) { AppLog.Write($"GetGroupMembers failed: {ex}"); }
         };
 
         var nameBox = new TextBox { Header = "Name" };

@@ -159,7 +159,6 @@ public sealed partial class MainPage
         panel.MaxWidth = 560;
         var builder = new ChangelogBuilder { panel = panel };
         void Line(string version, string date, string[] items) => AddChangelogRelease(version, date, items, ref builder);
-        Line("3.0.61", "October 2026", new[] { "macOS uses a single-window scene with a deterministic default size instead of WindowGroup restoration." });
         Line("3.0.70", "October 2026", new[] { "Restores the standard macOS application menu with Quit (Cmd-Q) and fixes old channel image URLs that expired at midnight." });
         Line("3.0.69", "October 2026", new[] { "Fixes the stale Windows version display and adds the missing macOS release notes. This build reports 3.0.69." });
         Line("3.0.68", "October 2026", new[] { "macOS repositions the main window onto the active display whenever the app is activated or reopened." });
@@ -169,6 +168,7 @@ public sealed partial class MainPage
         Line("3.0.64", "October 2026", new[] { "macOS now creates its main window explicitly from the app delegate instead of relying on SwiftUI scene restoration." });
         Line("3.0.63", "October 2026", new[] { "Disables macOS window state restoration so the single main window is created on every launch." });
         Line("3.0.62", "October 2026", new[] { "macOS clears stale saved window state and opens the single main window reliably." });
+        Line("3.0.61", "October 2026", new[] { "macOS uses a single-window scene with a deterministic default size instead of WindowGroup restoration." });
         Line("3.0.60", "October 2026", new[] { "macOS forces the largest window onto the main display after launch, including restored windows." });
         Line("3.0.59", "October 2026", new[] { "macOS centers its main window on the active display and restores the Keychain session after the window opens." });
         Line("3.0.58", "October 2026", new[] { "Restores the macOS main window after the 3.0.57 launch regression; window activation and centering now happen from the root view." });

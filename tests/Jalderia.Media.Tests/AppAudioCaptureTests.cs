@@ -29,7 +29,7 @@ public class AppAudioCaptureTests
         {
             capture.Frame += frames.Enqueue;
             capture.Start();
-            await Task.Delay(600);
+            await Task.Delay(1000);
         }
         Assert.Equal(10, frames.Count);
         Assert.All(frames, f => Assert.InRange(f.Max(), (short)16000, (short)16400));

@@ -34,8 +34,7 @@ public sealed partial class MainPage : Page
         }
         catch (Exception ex)
         {
-            AppLog.Write($"attach failed: {ex}");
-            ChannelTopicText.Text = $"Attach failed: {ex.Message}";
+            ShowAttachFailed(ex);
         }
     }
 

@@ -323,7 +323,7 @@ public sealed partial class MainPage : Page
         StorageFile file;
         // A folder is no file: it is reported as a failed attach.
         try { file = await StorageFile.GetFileFromPathAsync(paths[0]); }
-        catch (Exception ex) { AppLog.Write($"attach failed: {ex}"); ChannelTopicText.Text = "Attach failed: " + ex.Message; return; }
+        catch (Exception ex) { ShowAttachFailed(ex); return; }
         await UploadAttachmentAsync(file);
     }
 
@@ -348,7 +348,7 @@ public sealed partial class MainPage : Page
         Stream opened;
         // A file that cannot be opened is reported as a failed attach.
         try { opened = await file.OpenStreamForReadAsync(); }
-        catch (Exception ex) { AppLog.Write($"attach failed: {ex}"); ChannelTopicText.Text = "Attach failed: " + ex.Message; return; }
+        catch (Exception ex) { ShowAttachFailed(ex); return; }
         using var stream = opened;
         // An empty content type is sent as a generic binary type.
         var contentType = string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType;
@@ -368,9 +368,14 @@ public sealed partial class MainPage : Page
         }
         catch (Exception ex)
         {
-            AppLog.Write($"attach failed: {ex}");
-            ChannelTopicText.Text = "Attach failed: " + ex.Message;
+            ShowAttachFailed(ex);
         }
+    }
+
+    private void ShowAttachFailed(Exception ex)
+    {
+        AppLog.Write($"attach failed: {ex}");
+        ChannelTopicText.Text = "Attach failed: " + ex.Message;
     }
 
     private async void Composer_AttachRequested(object? sender, EventArgs e)

@@ -88,7 +88,7 @@ namespace SelvaTo.Rtc
             // stays distinct from no timestamp.
             ulong? userTimestamp = frame.HasUserTimestamp
                 ? frame.UserTimestamp
-                : (ulong?)null;
+                : null;
             return new DataTrackFrame(payload, userTimestamp);
         }
 
@@ -302,7 +302,7 @@ namespace SelvaTo.Rtc
             // The size is left unset when no value is given, so the native side picks the default.
             if (bufferSize.HasValue)
             {
-                options.BufferSize = (uint)bufferSize.Value;
+                options.BufferSize = bufferSize.Value;
             }
 
             var resp = FfiClient.Instance.SendRequest(new FfiRequest
@@ -351,7 +351,7 @@ namespace SelvaTo.Rtc
             // default.
             if (maxPartialFrames.HasValue)
             {
-                options.MaxPartialFrames = (uint)maxPartialFrames.Value;
+                options.MaxPartialFrames = maxPartialFrames.Value;
             }
 
             FfiClient.Instance.SendRequest(new FfiRequest

@@ -115,19 +115,19 @@ namespace SelvaTo.Rtc
             });
             // When the response carries no feedback body, the result reports no keyframe request
             // and no rate control.
-            var hasFeedback = resp.TakeEncodedVideoSourceFeedback;
+            var feedback = resp.TakeEncodedVideoSourceFeedback;
             EncodedRateControl? rateControl = null;
             // RateControl is built only when the native side reported one. Otherwise callers see
             // null, not zeroed values.
-            if (hasFeedback?.RateControl != null)
+            if (feedback?.RateControl != null)
             {
                 rateControl = new EncodedRateControl(
-                    hasFeedback.RateControl.TargetBitrateBps,
-                    hasFeedback.RateControl.FramerateFps);
+                    feedback.RateControl.TargetBitrateBps,
+                    feedback.RateControl.FramerateFps);
             }
 
             return new EncodedVideoSourceFeedback(
-                hasFeedback?.KeyframeRequested ?? false,
+                feedback?.KeyframeRequested ?? false,
                 rateControl);
         }
 

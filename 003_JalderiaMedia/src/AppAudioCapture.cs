@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace Jalderia.Media;
 
@@ -22,8 +23,8 @@ public sealed class AppAudioCapture : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly object _gate = new();
 
-    private NAudio.Wave.BufferedWaveProvider? _buffer;
-    private NAudio.Wave.ISampleProvider? _samples;
+    private BufferedWaveProvider? _buffer;
+    private ISampleProvider? _samples;
     private Task? _consumeTask;
     private readonly float[] _floatFrame = new float[FrameSamples];
     private readonly short[] _pcmFrame = new short[FrameSamples];
@@ -101,7 +102,7 @@ public sealed class AppAudioCapture : IDisposable
                     {
                         // Fallback: assume 48k stereo s16
                         headerParsed = true;
-                        SetupPipeline(new WavFormat(48000, 2, 16, false));
+                        SetupPipeline(new WavFormat(SampleRate, 2, 16, false));
                         AddPcm(pending.ToArray());
                         pending.Clear();
                     }
@@ -124,31 +125,31 @@ public sealed class AppAudioCapture : IDisposable
     private void SetupPipeline(WavFormat format)
     {
         var waveFormat = format.IsFloat
-            ? NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
-            : new NAudio.Wave.WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels);
+            ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+            : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels);
 
         // The swap is done under the lock so ConsumeAsync and AddPcm never see a half-built
         // pipeline.
         lock (_gate)
         {
-            _buffer = new NAudio.Wave.BufferedWaveProvider(waveFormat)
+            _buffer = new BufferedWaveProvider(waveFormat)
             {
                 BufferDuration = TimeSpan.FromSeconds(2),
                 DiscardOnBufferOverflow = true,
                 // A read returns only what the helper has sent, never padding silence.
                 ReadFully = false,
             };
-            NAudio.Wave.ISampleProvider provider = _buffer.ToSampleProvider();
+            ISampleProvider provider = _buffer.ToSampleProvider();
             if (format.Channels == 2)
-                provider = new NAudio.Wave.SampleProviders.StereoToMonoSampleProvider(provider)
+                provider = new StereoToMonoSampleProvider(provider)
                 {
                     LeftVolume = 0.5f,
                     RightVolume = 0.5f,
                 };
             else if (format.Channels > 2)
-                provider = new NAudio.Wave.SampleProviders.MultiplexingSampleProvider(new NAudio.Wave.ISampleProvider[] { provider }, 1);
+                provider = new MultiplexingSampleProvider(new ISampleProvider[] { provider }, 1);
             if (format.SampleRate != SampleRate)
-                provider = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(provider, SampleRate);
+                provider = new WdlResamplingSampleProvider(provider, SampleRate);
             _samples = provider;
         }
 
@@ -173,7 +174,7 @@ public sealed class AppAudioCapture : IDisposable
         var due = TimeSpan.Zero;
         while (!_cts.IsCancellationRequested && !_disposed)
         {
-            NAudio.Wave.ISampleProvider? p;
+            ISampleProvider? p;
             bool ready;
             // A frame is read once the helper has sent 10 ms of audio; until then, nothing is due
             // earlier than now.
@@ -191,7 +192,7 @@ public sealed class AppAudioCapture : IDisposable
                 else if (vf < -1f) vf = -1f;
                 // Samples are clamped to -1..1 first because the resampler and downmix can
                 // overshoot; 1.0 maps to 32767 and -1.0 to -32767.
-                _pcmFrame[i] = (short)(vf * 32767);
+                _pcmFrame[i] = (short)(vf * short.MaxValue);
             }
             // The helper streams in bursts; the frames of a burst go out 10 ms apart, the rate
             // they were captured at.

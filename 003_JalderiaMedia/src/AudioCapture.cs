@@ -1,5 +1,6 @@
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace Jalderia.Media;
 
@@ -49,7 +50,7 @@ public sealed class AudioCapture : IDisposable
         // Downmix to mono.
         if (_waveIn.WaveFormat.Channels == 2)
         {
-            provider = new NAudio.Wave.SampleProviders.StereoToMonoSampleProvider(provider)
+            provider = new StereoToMonoSampleProvider(provider)
             {
                 LeftVolume = 0.5f,
                 RightVolume = 0.5f,
@@ -58,13 +59,13 @@ public sealed class AudioCapture : IDisposable
         else if (_waveIn.WaveFormat.Channels > 2)
         {
             // Keep only the first channel.
-            provider = new NAudio.Wave.SampleProviders.MultiplexingSampleProvider(new ISampleProvider[] { provider }, 1);
+            provider = new MultiplexingSampleProvider(new ISampleProvider[] { provider }, 1);
         }
 
         // Resample to 48k if needed.
         if (_waveIn.WaveFormat.SampleRate != SampleRate)
         {
-            provider = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(provider, SampleRate);
+            provider = new WdlResamplingSampleProvider(provider, SampleRate);
         }
 
         _provider = provider;
@@ -97,7 +98,7 @@ public sealed class AudioCapture : IDisposable
                 {
                     float v = _floatBuffer[i];
                     if (v > 1f) v = 1f; else if (v < -1f) v = -1f;
-                    pcm[filled + i] = (short)(v * 32767f);
+                    pcm[filled + i] = (short)(v * short.MaxValue);
                 }
                 // A frame goes out only once all its samples have been captured.
                 filled += read;

@@ -78,18 +78,17 @@ public sealed class CameraCapture : IDisposable
             // Sized at 4 bytes per pixel to match Bgra8 with no row padding.
             var buffer = CryptographicBuffer.CreateFromByteArray(new byte[w * h * 4]);
             bitmap.CopyToBuffer(buffer);
-            byte[] bytes;
-            CryptographicBuffer.CopyToByteArray(buffer, out bytes);
-            byte[] converted32 = new byte[bytes.Length];
+            CryptographicBuffer.CopyToByteArray(buffer, out byte[] bytes);
+            byte[] rgba = new byte[bytes.Length];
             // Blue and red are swapped to turn BGRA into RGBA, and alpha is forced opaque.
             for (int i = 0; i + 3 < bytes.Length; i += 4)
             {
-                converted32[i] = bytes[i + 2];
-                converted32[i + 1] = bytes[i + 1];
-                converted32[i + 2] = bytes[i];
-                converted32[i + 3] = 255;
+                rgba[i] = bytes[i + 2];
+                rgba[i + 1] = bytes[i + 1];
+                rgba[i + 2] = bytes[i];
+                rgba[i + 3] = 255;
             }
-            Frame?.Invoke(converted32, w, h);
+            Frame?.Invoke(rgba, w, h);
             converted?.Dispose();
         }
         catch { }

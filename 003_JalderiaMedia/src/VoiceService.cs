@@ -108,7 +108,7 @@ public sealed class VoiceService : IAsyncDisposable
         // with no mic source.
         try
         {
-            _micSource = new AudioSource(48000, 1, queueSizeMs: 1000);
+            _micSource = new AudioSource(AudioCapture.SampleRate, 1, queueSizeMs: 1000);
             var micTrack = LocalAudioTrack.Create("microphone", _micSource);
             await room.LocalParticipant.PublishTrackAsync(micTrack);
             _micCapture = new AudioCapture(false, _settings.MicDeviceId);
@@ -142,7 +142,7 @@ public sealed class VoiceService : IAsyncDisposable
         {
             // Frames go out as 48 kHz mono, and samples per channel equals the array length. A 10
             // ms buffer is 480 shorts.
-            var frame = new AudioFrame(data, 48000, 1, data.Length);
+            var frame = new AudioFrame(data, AudioCapture.SampleRate, 1, data.Length);
             await source.CaptureFrameAsync(frame);
         }
         catch { }
@@ -156,7 +156,7 @@ public sealed class VoiceService : IAsyncDisposable
             Log?.Invoke($"subscribed audio {track.Sid}");
             // Every remote audio track is read at 48 kHz mono and mixed into the single playback
             // object. The stream is kept so LeaveAsync can dispose it.
-            var stream = new AudioStream(track, 48000, 1);
+            var stream = new AudioStream(track, AudioCapture.SampleRate, 1);
             _streams.Add(stream);
             _ = Task.Run(async () =>
             {
@@ -184,7 +184,7 @@ public sealed class VoiceService : IAsyncDisposable
         if (_room?.LocalParticipant == null) return false;
         // A second call while system audio is running is a no-op that reports success.
         if (_systemSource != null) return true;
-        _systemSource = new AudioSource(48000, 1, queueSizeMs: 1000);
+        _systemSource = new AudioSource(AudioCapture.SampleRate, 1, queueSizeMs: 1000);
         var track = LocalAudioTrack.Create("screen-audio", _systemSource);
         LocalTrackPublication pub;
         // A failed publish leaves no source behind, so the next call publishes again.
@@ -205,7 +205,7 @@ public sealed class VoiceService : IAsyncDisposable
         // Shares _systemLock with the per-app capture handler, because only one of the two is
         // expected to feed the screen-audio track at a time.
         if (!await _systemLock.WaitAsync(0)) return;
-        try { await source.CaptureFrameAsync(new AudioFrame(data, 48000, 1, data.Length)); }
+        try { await source.CaptureFrameAsync(new AudioFrame(data, AudioCapture.SampleRate, 1, data.Length)); }
         catch { }
         finally { _systemLock.Release(); }
     }
@@ -356,9 +356,9 @@ public sealed class VoiceService : IAsyncDisposable
             await StartSystemAudioAsync();
             return;
         }
-        TryUnblock(Path.Combine(AppContext.BaseDirectory, "third_party", "application-loopback", "win32-x64", "ApplicationLoopback.exe"));
+        TryUnblock(exe);
         TryUnblock(Path.Combine(AppContext.BaseDirectory, "third_party", "application-loopback", "win32-x64", "ProcessList.exe"));
-        var source = new AudioSource(48000, 1, queueSizeMs: 1000);
+        var source = new AudioSource(AudioCapture.SampleRate, 1, queueSizeMs: 1000);
         var track = LocalAudioTrack.Create("screen-audio", source);
         var pub = await _room.LocalParticipant.PublishTrackAsync(track);
         _audioPublicationSid = pub.Sid;
@@ -366,7 +366,7 @@ public sealed class VoiceService : IAsyncDisposable
         capture.Frame += async data =>
         {
             if (!await _systemLock.WaitAsync(0)) return;
-            try { await source.CaptureFrameAsync(new AudioFrame(data, 48000, 1, data.Length)); }
+            try { await source.CaptureFrameAsync(new AudioFrame(data, AudioCapture.SampleRate, 1, data.Length)); }
             catch { }
             finally { _systemLock.Release(); }
         };

@@ -218,7 +218,7 @@ public static class ArbiterServer
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
         string body = await reader.ReadToEndAsync();
 
-        string? action = ExtractJsonStringField(body, "action") ?? "";
+        string action = ExtractJsonStringField(body, "action") ?? "";
         string room = ExtractJsonStringField(body, "room") ?? "";
         string identity = ExtractJsonStringField(body, "identity") ?? "(local player)";
 
@@ -277,7 +277,7 @@ public static class ArbiterServer
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
         string body = await reader.ReadToEndAsync();
 
-        string? action = ExtractJsonStringField(body, "action") ?? "";
+        string action = ExtractJsonStringField(body, "action") ?? "";
         string room = ExtractJsonStringField(body, "room") ?? "";
         string identity = ExtractJsonStringField(body, "identity") ?? "";
 
@@ -294,10 +294,10 @@ public static class ArbiterServer
 
         Log.Log("ArbiterServer", $"[teacherAgent] action={action} room={room} identity={identity}");
 
-        var ok2 = Encoding.UTF8.GetBytes("{\"status\":\"ok\"}");
+        var ok = Encoding.UTF8.GetBytes("{\"status\":\"ok\"}");
         ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = ok2.Length;
-        await ctx.Response.OutputStream.WriteAsync(ok2);
+        ctx.Response.ContentLength64 = ok.Length;
+        await ctx.Response.OutputStream.WriteAsync(ok);
         ctx.Response.OutputStream.Close();
     }
 
@@ -306,7 +306,7 @@ public static class ArbiterServer
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
         string body = await reader.ReadToEndAsync();
 
-        string? action = ExtractJsonStringField(body, "action") ?? "";
+        string action = ExtractJsonStringField(body, "action") ?? "";
         string artifactId = ExtractJsonStringField(body, "artifactId") ?? "";
 
         if (action != "discovered" || artifactId.Length == 0)
@@ -542,7 +542,7 @@ public static class ArbiterServer
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
         string body = await reader.ReadToEndAsync();
 
-        string? action = ExtractJsonStringField(body, "action") ?? "";
+        string action = ExtractJsonStringField(body, "action") ?? "";
 
         if (action != "show" && action != "hide")
         {

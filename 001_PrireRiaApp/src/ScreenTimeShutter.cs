@@ -168,9 +168,9 @@ public static class ScreenTimeShutter
             _cachedPass = pass;
 
             // ── getLimits ──────────────────────────────────────────────────
-            var limThere = await CallPluginAsync("SquirrelEduBalance", "getLimits", user, pass);
+            var limits = await CallPluginAsync("SquirrelEduBalance", "getLimits", user, pass);
 
-            bool enforce = limThere is { } limEl &&
+            bool enforce = limits is { } limEl &&
                            limEl.TryGetProperty("rules", out var limRules) &&
                            limRules.TryGetProperty("enforce", out var limEnforce)
                            && limEnforce.ValueKind == JsonValueKind.True;
@@ -178,7 +178,7 @@ public static class ScreenTimeShutter
             _enforceOn = enforce; // categorical overwrite — fail-open (false = no gate)
 
             var extraAllowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (limThere is { } limEl2 &&
+            if (limits is { } limEl2 &&
                 limEl2.TryGetProperty("rules", out var limRules2) &&
                 limRules2.TryGetProperty("allowed_apps", out var allowedApps) &&
                 allowedApps.ValueKind == JsonValueKind.Array)
@@ -196,9 +196,9 @@ public static class ScreenTimeShutter
             if (!enforce) { _active = false; return; }
 
             // ── getBalance ─────────────────────────────────────────────────
-            var balThere = await CallPluginAsync("SquirrelEduBalance", "getBalance", user, pass);
+            var balanceResult = await CallPluginAsync("SquirrelEduBalance", "getBalance", user, pass);
 
-            if (balThere is not { } balEl ||
+            if (balanceResult is not { } balEl ||
                 !balEl.TryGetProperty("balance", out var balProp) ||
                 balProp.ValueKind != JsonValueKind.Number)
             {
@@ -431,8 +431,8 @@ public static class ScreenTimeShutter
         _creatingOverlays = true;
         // Track every window THIS call creates, so if a concurrent HideShutter ran
         // while we were awaiting WebView2, exactly what we made can be closed.
-        var created = new System.Collections.Generic.List<ShutterWindow>();
-        var createdHandles = new System.Collections.Generic.List<nint>();
+        var created = new List<ShutterWindow>();
+        var createdHandles = new List<nint>();
         try
         {
             var chromium = _chromium;
@@ -450,11 +450,11 @@ public static class ScreenTimeShutter
                 nint handle = nint.Zero;
                 await RunOnUiThreadAsync(async () =>
                 {
-                    Action? UnlockAction = AppConfig.TestShutterMode ? () => Stop() : null;
+                    Action? unlockAction = AppConfig.TestShutterMode ? () => Stop() : null;
                     var win = new ShutterWindow(
                         bounds.Left, bounds.Top, bounds.Width, bounds.Height,
                         OpenLessons,
-                        UnlockAction);
+                        unlockAction);
                     created.Add(win);
                     win.Show();
                     await win.EnsureLoadedAsync(env);
@@ -529,7 +529,7 @@ public static class ScreenTimeShutter
         if (_creatingManualOverlays) return;
         _creatingManualOverlays = true;
         _manualShown = true;
-        var created = new System.Collections.Generic.List<ShutterWindow>();
+        var created = new List<ShutterWindow>();
         try
         {
             var chromium = _chromium;
@@ -678,7 +678,7 @@ public static class ScreenTimeShutter
         // Nothing shown and no overlays left — nothing to close.
         if (!_shown && _overlays.Count == 0) return;
         _shown = false;
-        System.Windows.Application.Current?.Dispatcher.Invoke(CloseOverlaysUnlocked);
+        System.Windows.Application.Current?.Dispatcher.Invoke(CloseOverlays);
         Log.Log("ScreenTimeShutter", "Hidden");
     }
 
@@ -688,7 +688,7 @@ public static class ScreenTimeShutter
     /// path does, and also clears the captured handles so no stale handle can match a
     /// future GateTick skip-check.
     /// </summary>
-    private static void CloseOverlaysUnlocked()
+    private static void CloseOverlays()
     {
         lock (_overlayLock)
         {

@@ -780,18 +780,18 @@ public sealed class AppState
                     // Both replies to the open thread and updates to its parent message are shown.
                     // Events for any other thread are ignored.
                     if (msg.ParentId != ActiveThreadParentId && msg.Id != ActiveThreadParentId) break;
-                    var vmT = MessageVm.From(msg);
+                    var threadVm = MessageVm.From(msg);
                     if (msg.Author.Id == Auth.Session?.UserId)
                     {
                         var pending = ThreadMessages.FirstOrDefault(m => m.Id.StartsWith("pending-", StringComparison.Ordinal)
-                                                                         && MessageVm.HtmlToText(MessageVm.ToHtml(m.Body)) == vmT.Body);
+                                                                         && MessageVm.HtmlToText(MessageVm.ToHtml(m.Body)) == threadVm.Body);
                         if (pending != null)
                         {
                             var idx = ThreadMessages.IndexOf(pending);
-                            if (idx >= 0) { ThreadMessages[idx] = vmT; ThreadChanged?.Invoke(); break; }
+                            if (idx >= 0) { ThreadMessages[idx] = threadVm; ThreadChanged?.Invoke(); break; }
                         }
                     }
-                    if (ThreadMessages.All(m => m.Id != vmT.Id)) ThreadMessages.Add(vmT);
+                    if (ThreadMessages.All(m => m.Id != threadVm.Id)) ThreadMessages.Add(threadVm);
                     ThreadChanged?.Invoke();
                     break;
                 }

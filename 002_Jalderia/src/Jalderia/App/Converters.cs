@@ -43,13 +43,13 @@ public sealed class BoolToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object? parameter, string language)
     {
-        var flag = value is bool b && b;
+        var visible = value is bool b && b;
         if (parameter is string p && p.Equals("invert", StringComparison.OrdinalIgnoreCase))
         {
-            flag = !flag;
+            visible = !visible;
         }
 
-        return flag ? Visibility.Visible : Visibility.Collapsed;
+        return visible ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object ConvertBack(object value, Type targetType, object? parameter, string language)

@@ -40,7 +40,7 @@ public sealed partial class LoginPage : Page
         await SignInAsync();
     }
 
-    async System.Threading.Tasks.Task SignInAsync()
+    async Task SignInAsync()
     {
         // Both Enter in the password box and the button click run this, and each await yields to
         // the UI thread, so without this guard a second trigger could start a parallel sign-in.

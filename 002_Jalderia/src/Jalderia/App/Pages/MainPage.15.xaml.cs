@@ -32,7 +32,7 @@ public sealed partial class MainPage
         public StackPanel panel;
     }
 
-    private sealed partial class channelactions
+    private sealed partial class ChannelActions
     {
         public Channel channel = null!;
         public MainPage page = null!;

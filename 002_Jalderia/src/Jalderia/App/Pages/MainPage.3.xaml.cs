@@ -176,7 +176,7 @@ public sealed partial class MainPage : Page
         // a direct message takes over the panel
         if (state.IsDmActive)
         {
-            var conv = System.Linq.Enumerable.FirstOrDefault(state.Conversations, c => c.Id == state.ActiveConversationId);
+            var conv = state.Conversations.FirstOrDefault(c => c.Id == state.ActiveConversationId);
             if (conv != null)
             {
                 string name = string.IsNullOrWhiteSpace(conv.User.DisplayName) ? conv.User.Username : conv.User.DisplayName;
@@ -220,7 +220,7 @@ public sealed partial class MainPage : Page
             StillInVoiceBar.Visibility = inVoice ? Visibility.Visible : Visibility.Collapsed;
             if (inVoice)
             {
-                var voiceCh = System.Linq.Enumerable.FirstOrDefault(state.Channels, c => c.Id == state.Voice.ActiveChannelId);
+                var voiceCh = state.Channels.FirstOrDefault(c => c.Id == state.Voice.ActiveChannelId);
                 StillInVoiceText.Text = "Connected to #" + (voiceCh?.Name ?? "voice") + " — voice is still active";
             }
             return;

@@ -317,7 +317,7 @@ public sealed partial class MainPage : Page
         composer.AttachmentRemoved += (_, _) => ClearPendingAttachment();
     }
 
-    private async void Window_FilesDropped(System.Collections.Generic.IReadOnlyList<string> paths)
+    private async void Window_FilesDropped(IReadOnlyList<string> paths)
     {
         if (paths.Count == 0) return;
         StorageFile file;
@@ -343,7 +343,7 @@ public sealed partial class MainPage : Page
             await UploadAttachmentAsync(file);
     }
 
-    private async System.Threading.Tasks.Task UploadAttachmentAsync(StorageFile file)
+    private async Task UploadAttachmentAsync(StorageFile file)
     {
         Stream opened;
         // A file that cannot be opened is reported as a failed attach.
@@ -355,7 +355,7 @@ public sealed partial class MainPage : Page
         await UploadAttachmentAsync(stream, file.Name, contentType);
     }
 
-    private async System.Threading.Tasks.Task UploadAttachmentAsync(Stream stream, string fileName, string contentType)
+    private async Task UploadAttachmentAsync(Stream stream, string fileName, string contentType)
     {
         try
         {
@@ -508,7 +508,7 @@ public sealed partial class MainPage : Page
 
     // ---------- SelvaTo voice via the shared voice.html (WebView2) ----------
 
-    private async System.Threading.Tasks.Task EnsureVoiceWebAsync()
+    private async Task EnsureVoiceWebAsync()
     {
         // Initialisation runs once. Concurrent callers await the same task rather than starting a
         // second one.
@@ -530,7 +530,7 @@ public sealed partial class MainPage : Page
         _voiceWebReady = true;
     }
 
-    private async System.Threading.Tasks.Task JoinVoiceWebAsync(Channel channel)
+    private async Task JoinVoiceWebAsync(Channel channel)
     {
         var join = await AppState.Current.Api.PostAsync<JoinVoiceResponse>(
             "/api/v1/channels/" + channel.Id + "/join-voice", null);
@@ -553,7 +553,7 @@ public sealed partial class MainPage : Page
         await SendVoiceConnectAsync();
     }
 
-    private async System.Threading.Tasks.Task SendVoiceConnectAsync()
+    private async Task SendVoiceConnectAsync()
     {
         if (_voiceWebJoin is null) return;
         await EnsureVoiceWebAsync();
@@ -563,6 +563,5 @@ public sealed partial class MainPage : Page
         });
         // The page receives the SelvaTo url and token as a JSON message of type "connect".
         VoiceWeb.CoreWebView2.PostWebMessageAsJson(payload);
-        await System.Threading.Tasks.Task.CompletedTask;
     }
 }

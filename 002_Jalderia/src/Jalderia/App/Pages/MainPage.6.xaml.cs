@@ -91,7 +91,7 @@ public sealed partial class MainPage : Page
         catch (Exception ex) { AppLog.Write("voice web message failed: " + ex.Message); }
     }
 
-    internal static void FillDeviceBox(Microsoft.UI.Xaml.Controls.ComboBox box, System.Collections.Generic.IEnumerable<System.ValueTuple<string, string>> devices, string selected)
+    internal static void FillDeviceBox(ComboBox box, IEnumerable<(string, string)> devices, string selected)
     {
         var items = box.Items;
         // The default entry is always index 0 with an empty tag, so callers can treat an empty tag
@@ -163,7 +163,7 @@ public sealed partial class MainPage : Page
         public string Code { get; set; } = "";
     }
 
-    [global::System.Serializable]
+    [Serializable]
     private sealed class LambdaCache
     {
         public static readonly LambdaCache Instance = new LambdaCache();
@@ -282,7 +282,7 @@ public sealed partial class MainPage : Page
 
     private sealed class MessageActionsScope
     {
-        public global::Jalderia.App.Pages.MainPage owner;
+        public MainPage owner;
 
         public MessageVm message;
 
@@ -292,7 +292,7 @@ public sealed partial class MainPage : Page
 
         public Microsoft.UI.Dispatching.DispatcherQueueHandler pickerHandler;
 
-        internal void React_Click(object b, RoutedEventArgs c)
+        internal void React_Click(object button, RoutedEventArgs e)
         {
                 // The picker is opened on a later dispatcher turn instead of inside the click
                 // handler itself.
@@ -313,17 +313,17 @@ public sealed partial class MainPage : Page
                 _ = AppState.Current.SendReactionAsync(message, emoji);
         }
 
-        internal async void Thread_Click(object b, global::Microsoft.UI.Xaml.RoutedEventArgs c)
+        internal async void Thread_Click(object button, RoutedEventArgs e)
         {
                 await AppState.Current.OpenThreadAsync(message);
         }
 
-        internal async void Edit_Click(object b, global::Microsoft.UI.Xaml.RoutedEventArgs c)
+        internal async void Edit_Click(object button, RoutedEventArgs e)
         {
                 await owner.EditMessageAsync(message);
         }
 
-        internal async void Delete_Click(object b, global::Microsoft.UI.Xaml.RoutedEventArgs c)
+        internal async void Delete_Click(object button, RoutedEventArgs e)
         {
                 await AppState.Current.DeleteMessageAsync(message);
         }
@@ -331,11 +331,11 @@ public sealed partial class MainPage : Page
 
     private sealed class ReactionScope
     {
-        public global::Jalderia.App.Pages.MainPage.MessageActionsScope actions;
+        public MessageActionsScope actions;
 
         public string emoji;
 
-        internal async void Reaction_Click(object b, global::Microsoft.UI.Xaml.RoutedEventArgs c)
+        internal async void Reaction_Click(object sender, RoutedEventArgs e)
         {
                 await AppState.Current.SendReactionAsync(actions.message, emoji);
         }
@@ -343,7 +343,7 @@ public sealed partial class MainPage : Page
 
     private sealed partial class FrameRenderScope
     {
-        public global::Jalderia.App.Pages.MainPage owner;
+        public MainPage owner;
 
         public int width;
 

@@ -112,7 +112,7 @@ public sealed partial class MainPage : Page
     private Border GroupsSection(string serverId)
     {
         // Shared body font size for the hint text in this section.
-        const double f = 12d;
+        const double fontSize = 12d;
         // These locals are captured by the nested functions and handlers below and act as this
         // section's state. Each call to GroupsSection gets its own copy.
         var list = new List<Group>();
@@ -159,7 +159,7 @@ public sealed partial class MainPage : Page
             {
                 details.Children.Add(new TextBlock
                 {
-                    Text = "Select a group, or create one.", FontSize = f, Foreground = new SolidColorBrush(TextDim),
+                    Text = "Select a group, or create one.", FontSize = fontSize, Foreground = new SolidColorBrush(TextDim),
                 });
                 return;
             }
@@ -375,7 +375,7 @@ public sealed partial class MainPage : Page
             stack.Children.Add(new TextBlock
             {
                 Text = "Organise members into groups. Each group gets a folder in the sidebar; members can belong to several, and users with no group show in an ungrouped category.",
-                FontSize = f, Foreground = new SolidColorBrush(TextDim),
+                FontSize = fontSize, Foreground = new SolidColorBrush(TextDim),
                 TextWrapping = TextWrapping.Wrap, MaxWidth = 460d,
             });
             stack.Children.Add(groupList);

@@ -30,7 +30,7 @@ public sealed partial class MainPage
         Group? selected = null;
         var memberIds = new List<string>();
         var confirmDelete = false;
-        String? newColor = null;
+        string? newColor = null;
         var swatchButtons = new List<Button>();
 
         var panel = new StackPanel { Spacing = MinIndentPx };
@@ -49,7 +49,7 @@ public sealed partial class MainPage
         var details = new StackPanel { Spacing = MinIndentPx };
         panel.Children.Add(details);
 
-        async Task RefreshGroupsAsync(String? selectId)
+        async Task RefreshGroupsAsync(string? selectId)
         {
             await ReloadServerStructureAsync();
             groups = state.CurrentServer?.Groups ?? new List<Group>();
@@ -270,7 +270,7 @@ public sealed partial class MainPage
     /// server id for the bare-channels group. Clicking the header collapses or expands it;
     /// dropping a category reorders categories, dropping a channel moves it into the section.
     /// </summary>
-    private void AddSectionHeader(StackPanel list, String title, String key, Boolean realCategory)
+    private void AddSectionHeader(StackPanel list, string title, string key, bool realCategory)
     {
         // `_collapsedSections` holds keys of collapsed sections. Real categories and the
         // bare-channels section share this set because their keys are distinct ids.
@@ -421,8 +421,8 @@ public sealed partial class MainPage
         list.Children.Add(header);
     }
 
-    private void AddChannelRow(StackPanel list, Channel channel, double indent, String sectionKey, Boolean sectionRealCategory,
-        Boolean isVoice, Boolean embeddedUnder, Boolean selected)
+    private void AddChannelRow(StackPanel list, Channel channel, double indent, string sectionKey, bool sectionRealCategory,
+        bool isVoice, bool embeddedUnder, bool selected)
     {
         // The selected channel never shows unread or mention emphasis.
         var unreadOrMention = !selected && (UnreadChannelIds.Contains(channel.Id) || MentionChannelIds.Contains(channel.Id));

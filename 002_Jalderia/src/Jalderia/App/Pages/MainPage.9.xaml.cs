@@ -15,14 +15,14 @@ namespace Jalderia.App.Pages;
 
 public sealed partial class MainPage
 {
-    private sealed partial class channelactions
+    private sealed partial class ChannelActions
     {
         /// <summary>
         /// This runs as the drop handler on a channel row. The dragged channel is moved into this
         /// channel's category, at this channel's current slot. As an async void handler, only the
         /// failures caught below are logged here.
         /// </summary>
-        public async void Movechanneldropped(object sender, DragEventArgs args)
+        public async void MoveChannelDropped(object sender, DragEventArgs args)
         {
             // The payload is read as plain text. Only text that begins with the "channel|" prefix
             // is treated as a channel drag; any other text is ignored.
@@ -75,7 +75,7 @@ public sealed partial class MainPage
         /// <summary>
         /// A right-tap on a channel opens its access settings directly.
         /// </summary>
-        public async void Openchannelrightclick(object sender, RightTappedRoutedEventArgs e)
+        public async void OpenChannelRightClick(object sender, RightTappedRoutedEventArgs e)
         {
             await page.ShowChannelAccessAsync(channel);
         }
@@ -83,7 +83,7 @@ public sealed partial class MainPage
         /// <summary>
         /// Deleting goes through the page's confirmation flow rather than deleting straight away.
         /// </summary>
-        public async void Deletechannelclicked(object sender, RoutedEventArgs e)
+        public async void DeleteChannelClicked(object sender, RoutedEventArgs e)
         {
             await page.DeleteChannelWithConfirmAsync(channel);
         }
@@ -93,12 +93,12 @@ public sealed partial class MainPage
     /// This links a channel's visible menu button to that channel's flyout, so the flyout can
     /// anchor to the button.
     /// </summary>
-    private sealed class menuactions
+    private sealed class MenuActions
     {
         public Button? menuButton;
-        public channelactions actions;
+        public ChannelActions actions;
 
-        public void Showchannelmenu(object b, RoutedEventArgs c)
+        public void ShowChannelMenu(object sender, RoutedEventArgs e)
         {
             // The flyout is anchored to menuButton. That field must be set before this handler
             // fires.
@@ -131,7 +131,7 @@ public sealed partial class MainPage
 
 public sealed partial class MainPage
 {
-    private sealed class fw
+    private sealed class MemberMatch
     {
         public string userId;
 
@@ -139,7 +139,7 @@ public sealed partial class MainPage
         /// A member matches when its UserId equals userId, using ordinal string equality. If both
         /// are null, they also match.
         /// </summary>
-        public bool Ismember(Member m)
+        public bool IsMember(Member m)
         {
             return m.UserId == userId;
         }

@@ -19,7 +19,7 @@ public sealed class AppState
     public WsClient Ws { get; }
     public VoiceService Voice { get; }
 
-    public System.Action<System.Action>? Dispatch { get; set; }
+    public Action<Action>? Dispatch { get; set; }
 
     public ObservableCollection<Server> Servers { get; } = new();
     public ObservableCollection<Channel> Channels { get; } = new();
@@ -98,8 +98,7 @@ public sealed class AppState
         {
             // Build metadata after '+' and a leading 'v' are stripped. For example,
             // "v1.4.2+abc123" becomes "1.4.2".
-            var clean = fileVersion.Split('+')[0].Trim().TrimStart('v');
-            return clean;
+            return fileVersion.Split('+')[0].Trim().TrimStart('v');
         }
 
         // Reached when neither the assembly version nor the file version is usable.

@@ -168,49 +168,49 @@ public sealed partial class MainPage : Page
     {
         public static readonly LambdaCache Instance = new LambdaCache();
 
-        public static System.Func<AccessPrincipal, bool> GroupFilter;
+        public static Func<AccessPrincipal, bool> GroupFilter;
 
-        public static System.Func<AccessPrincipal, string> GroupIdSelector;
+        public static Func<AccessPrincipal, string> GroupIdSelector;
 
-        public static System.Func<AccessPrincipal, bool> UserFilter;
+        public static Func<AccessPrincipal, bool> UserFilter;
 
-        public static System.Func<AccessPrincipal, string> UserIdSelector;
+        public static Func<AccessPrincipal, string> UserIdSelector;
 
-        public static System.Func<KeyValuePair<string, CheckBox>, bool> CheckedGroupFilter;
+        public static Func<KeyValuePair<string, CheckBox>, bool> CheckedGroupFilter;
 
-        public static System.Func<KeyValuePair<string, CheckBox>, AccessPrincipal> GroupPrincipalSelector;
+        public static Func<KeyValuePair<string, CheckBox>, AccessPrincipal> GroupPrincipalSelector;
 
-        public static System.Func<KeyValuePair<string, CheckBox>, bool> CheckedUserFilter;
+        public static Func<KeyValuePair<string, CheckBox>, bool> CheckedUserFilter;
 
-        public static System.Func<KeyValuePair<string, CheckBox>, AccessPrincipal> UserPrincipalSelector;
+        public static Func<KeyValuePair<string, CheckBox>, AccessPrincipal> UserPrincipalSelector;
 
         public static Microsoft.UI.Dispatching.DispatcherQueueHandler DispatchHandler;
 
-        public static System.Func<Channel, bool> ChannelFilter;
+        public static Func<Channel, bool> ChannelFilter;
 
-        public static System.Func<ChannelCategory, int> CategoryOrder;
+        public static Func<ChannelCategory, int> CategoryOrder;
 
-        public static System.Func<Channel, int> ChannelOrder;
+        public static Func<Channel, int> ChannelOrder;
 
-        public static System.Func<Channel, string> ChannelNameOrder;
+        public static Func<Channel, string> ChannelNameOrder;
 
-        public static System.Func<Channel, int> SecondChannelOrder;
+        public static Func<Channel, int> SecondChannelOrder;
 
-        public static System.Func<Channel, string> SecondChannelNameOrder;
+        public static Func<Channel, string> SecondChannelNameOrder;
 
         public static Microsoft.UI.Xaml.DragEventHandler DragOverHandler;
 
-        public static System.Func<ChannelCategory, int> SecondCategoryOrder;
+        public static Func<ChannelCategory, int> SecondCategoryOrder;
 
         public static Microsoft.UI.Xaml.DragEventHandler SecondDragOverHandler;
 
-        public static System.Func<Channel, int> ThirdChannelOrder;
+        public static Func<Channel, int> ThirdChannelOrder;
 
-        public static System.Func<Channel, string> ThirdChannelNameOrder;
+        public static Func<Channel, string> ThirdChannelNameOrder;
 
-        public static System.Func<Member, bool> MemberFilter;
+        public static Func<Member, bool> MemberFilter;
 
-        public static System.Func<Member, bool> SecondMemberFilter;
+        public static Func<Member, bool> SecondMemberFilter;
 
         public static Windows.Foundation.TypedEventHandler<Microsoft.Web.WebView2.Core.CoreWebView2, Microsoft.Web.WebView2.Core.CoreWebView2PermissionRequestedEventArgs> PermissionRequestedHandler;
 
@@ -288,7 +288,7 @@ public sealed partial class MainPage : Page
 
         public object sender;
 
-        public System.Action<string> reactionPicked;
+        public Action<string> reactionPicked;
 
         public Microsoft.UI.Dispatching.DispatcherQueueHandler pickerHandler;
 

@@ -1,6 +1,6 @@
 // Stand-in for SelvaTo's native engine and the media server behind it (neither can be had): the
 // C ABI that SelvaTo's FfiClient loads. Requests and events are the protobuf messages of
-// 004_SelvaTo/protos/ffi.proto; the room work is done in process by Engine.
+// SelvaTo/protos/ffi.proto; the room work is done in process by Engine.
 using System.Runtime.InteropServices;
 using Google.Protobuf;
 using SelvaTo.Proto;

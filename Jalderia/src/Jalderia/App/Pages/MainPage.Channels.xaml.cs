@@ -65,7 +65,7 @@ public sealed partial class MainPage
     /// Opens a dialog listing every group and member of the current server, with a checkbox per
     /// entry checked if that principal already has access, and saves the checked set on Save.
     /// </summary>
-    private async Task LoadJalderiaGroupsAndAccessAsync(Jalderia.Core.Channel channel)
+    private async Task EditChannelAccessAsync(Jalderia.Core.Channel channel)
     {
         var state = AppState.Current;
         if (state.CurrentServerSummary is not { } server)

@@ -18,7 +18,7 @@ public sealed partial class MainPage
     /// Selecting a group populates an "assign member" picker from the current member list;
     /// "Add" writes the membership row and re-reads it so the list reflects reality.
     /// </summary>
-    private async Task ShowGroupManagerDialogAsync()
+    private async Task ShowGroupManagerAsync()
     {
         // Builds the role-group manager into ScrollPanel. Calling it again replaces the whole
         // panel, which is how "Create group" refreshes it. Nothing happens without a current
@@ -253,7 +253,7 @@ public sealed partial class MainPage
                     nameBox.Text!,
                     newColor);
                 // Rebuilding the dialog re-reads the groups and resets the form fields.
-                await ShowGroupManagerDialogAsync();
+                await ShowGroupManagerAsync();
             }
             catch (Exception ex)
             {

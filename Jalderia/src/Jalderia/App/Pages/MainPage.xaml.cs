@@ -79,7 +79,7 @@ public sealed partial class MainPage : Page
 
     private async Task ShowChannelAccessAsync(Channel channel)
     {
-        await LoadJalderiaGroupsAndAccessAsync(channel);
+        await EditChannelAccessAsync(channel);
     }
 
     // ── Theme ─────────────────────────────────────────────────────────

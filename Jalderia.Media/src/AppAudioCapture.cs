@@ -15,8 +15,8 @@ public sealed class AppAudioCapture : IDisposable
 {
     public event Action<short[]>? Frame;
 
-    private const int SampleRate = 48000;
-    private const int FrameSamples = 480;
+    private const int SampleRate = AudioCapture.SampleRate;
+    private const int FrameSamples = AudioCapture.FrameSamples;
 
     private readonly int _pid;
     private readonly string _exePath;
